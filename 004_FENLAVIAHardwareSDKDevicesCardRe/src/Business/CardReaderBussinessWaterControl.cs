@@ -251,7 +251,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             #region 第二块数据，基本资料卡
 
             var blockList = dic [ ( Byte ) ( 4 ) ]; //16个字节正好
-            card .Number = ( UInt16 ) ( blockList .GetRange ( 4 , 3 ).ToInt32 ( ) );
+            card .Number = ( UInt32 ) ( blockList .GetRange ( 4 , 3 ).ToInt32 ( ) );
             card .NickName = Encoding.GetEncoding ( "GB2312" ) .GetString ( blockList .GetRange ( 7 , 6 ) .ToArray ( ) );
             card .CompanyCode = ( UInt16 ) ( blockList .GetRange ( 13 , 2 ).ToInt32 ( ) );
             card .Level = blockList [ 15 ];

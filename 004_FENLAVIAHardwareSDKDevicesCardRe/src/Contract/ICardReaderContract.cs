@@ -1,12 +1,23 @@
 using FENLAVIA.Hardware.SDK.Devices.CardReader.Models;
+using System;
 using System.Collections.Generic;
 
 namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Contract
 {
     /// <summary>
+    /// 卡片密码类型
+    /// </summary>
+    public enum CardPasswordType
+        : byte
+    {
+        TypeA = 0x00,
+        TypeB = 0x04
+    }
+
+    /// <summary>
     /// 卡片读写器协议接口
     /// </summary>
-    public interface ICardReaderContract
+    public interface ICardReaderContract : IDisposable
     {
         /// <summary>
         /// 蜂鸣

@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using FENLAVIA.Hardware.SDK.Core;
+using FENLAVIA.Hardware.SDK.Core.Extension;
+using FENLAVIA.Hardware.SDK.Devices.CardReader.Business;
+using FENLAVIA.Hardware.SDK.Devices.CardReader.Contract;
+using FENLAVIA.Hardware.SDK.Devices.CardReader.Models;
+using Stubs;
+
+namespace Example
+{
+    /// <summary>
+    /// 示例：通过替身读卡器与替身终端运行各个部件
+    /// </summary>
+    public static class Program
+    {
+        public static void Main()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            LogManager.CreateDefaultConfiguration("Example");
+            CardReaderDemo();
+        }
+
+        /// <summary>
+        /// 读卡器：呼叫、蜂鸣、标准卡与用水参数卡的登记和读取
+        /// </summary>
+        private static void CardReaderDemo()
+        {
+            var reader = new StandInCardReader();
+            reader.PutCard(new StandInCard(0x1A2B3C4D));
+            var sender = new StandInReaderSender(reader);
+            sender.Connect();
+
+            ICardReaderContract contract = new CardReaderContract(sender);
+            contract.Call(out var hardwareType, out var softwareVersion, out var chipSerialNo);
+            LogManager.InfoFormat("读卡器 硬件类型:{0} 软件版本:{1} IC序列号:{2}", hardwareType.ToHexString(), softwareVersion.ToHexString(), chipSerialNo.ToHexString());
+            contract.Beep();
+
+            var standard = new CardReaderBussiness(sender, CardPasswordType.TypeA, "FFFFFFFFFFFF");
+            standard.Load();
+            standard.Register(new StandardCard
+            {
+                Number = 1024,
+                Name = "张三",
+                CompanyCode = 3701,
+                CashBalance = 123.45m,
+                SubsidyBalance = 50m,
+                Quota = 200m,
+                Deadline = new DateTime(2030, 12, 31),
+                LastPayDate = new DateTime(2026, 12, 1),
+                PayCount = 7,
+            });
+            var card = standard.GetStandardCard();
+            LogManager.InfoFormat("标准卡 序列号:{0} 卡号:{1} 姓名:{2} 公司代码:{3} 现金:{4} 补贴:{5} 信用额:{6} 有效期:{7:yyyy-MM-dd} 消费次数:{8}",
+                standard.GetSerialNo(), card.Number, card.Name.TrimEnd('\0'), card.CompanyCode, card.CashBalance, card.SubsidyBalance, card.Quota, card.Deadline, card.PayCount);
+
+            reader.PutCard(new StandInCard(0x55AA0102));
+            var water = new CardReaderBussinessWaterControl(sender, CardPasswordType.TypeA, "FFFFFFFFFFFF");
+            for (byte sector = 1; sector < 16; sector++)
+            {
+                water.Load(sector);
+            }
+            water.Register(new WaterControlParameterCard
+            {
+                Number = 70000,
+                NickName = "水控",
+                CompanyCode = 0xD370,
+                Level = 1,
+                CardType = WaterControlCard.WaterControlCardType.参数设置卡,
+                Balance = 10m,
+                LastPayDateTime = new DateTime(2026, 12, 18),
+                DeviceConpanyCode = 0x0102,
+                DeviceID = 5,
+                Sector = 1,
+                PasswordTypeA = "FFFFFFFFFFFF",
+                DelayDeduction = 2,
+                CurrentTime = new DateTime(2026, 12, 18, 10, 30, 0),
+                LevelDetails = new List<WaterControlParameterCard.LevelDetail>
+                {
+                    new WaterControlParameterCard.LevelDetail { Level = 1, TimingAmount = 0.5m, TimingCycle = 60, TrafficAmount = 3.2m, TrafficCycle = 1m, MinimumAmount = 0.1m, Pattern = 1, FreeTime = 30 },
+                    new WaterControlParameterCard.LevelDetail { Level = 2, TimingAmount = 0.8m, TimingCycle = 60, TrafficAmount = 4.5m, TrafficCycle = 1m, MinimumAmount = 0.2m, Pattern = 2, FreeTime = 10 },
+                },
+            });
+            var parameterCard = (WaterControlParameterCard)water.GetWaterControlCard();
+            LogManager.InfoFormat("用水参数卡 卡号:{0} 名称:{1} 类型:{2} 余额:{3} 设备ID:{4} 参数时间:{5:yyyy-MM-dd HH:mm:ss}",
+                parameterCard.Number, parameterCard.NickName.TrimEnd('\0'), parameterCard.CardType, parameterCard.Balance, parameterCard.DeviceID, parameterCard.CurrentTime);
+            foreach (var level in parameterCard.LevelDetails)
+            {
+                LogManager.InfoFormat("  价格本{0}: 计时单价:{1}/{2}秒 计量单价:{3}/{4} 最低扣费:{5} 模式:{6} 免费时长:{7}",
+                    level.Level, level.TimingAmount, level.TimingCycle, level.TrafficAmount, level.TrafficCycle, level.MinimumAmount, level.Pattern, level.FreeTime);
+            }
+            sender.Disconnect();
+        }
+    }
+}
