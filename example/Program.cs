@@ -7,6 +7,9 @@ using FENLAVIA.Hardware.SDK.Core.Extension;
 using FENLAVIA.Hardware.SDK.Devices.CardReader.Business;
 using FENLAVIA.Hardware.SDK.Devices.CardReader.Contract;
 using FENLAVIA.Hardware.SDK.Devices.CardReader.Models;
+using RenroDex.API;
+using RenroDex.API.Command;
+using RenroDex.API.Device;
 using Stubs;
 
 namespace Example
@@ -21,6 +24,41 @@ namespace Example
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             LogManager.CreateDefaultConfiguration("Example");
             CardReaderDemo();
+            TerminalDemo();
+        }
+
+        /// <summary>
+        /// 消费终端：三种设备的交易记录收集与商品、小票抬头设置
+        /// </summary>
+        private static void TerminalDemo()
+        {
+            var machines = new List<Func<ICommunication, MachineBase>>
+            {
+                c => new Machine(1, c, new MachineContract()),
+                c => new MachineX(1, c, new MachineContract()),
+                c => new RealTimeMachine(1, c, new MachineContract()),
+            };
+            foreach (var create in machines)
+            {
+                var terminal = new StandInTerminal(1);
+                for (var i = 1; i <= 18; i++)
+                {
+                    terminal.AddRecord(1000 + i, 12.5m + i, i, i % 3);
+                }
+                var machine = create(new UsbHidCommunication(terminal.Open()));
+                var name = machine.GetType().Name;
+                machine.TradeDetailsReceived += (address, pattern, details) =>
+                    LogManager.InfoFormat("{0} 设备{1} 记录 编号:{2} 金额:{3} 消费次数:{4} 模式:{5}", name, address, details.Id, details.Amount, details.PayTimes, pattern);
+                machine.Collect();
+                if (!(machine is Machine))
+                {
+                    machine.Delete(machine.Details.Count);
+                    machine.SetGoodsInfo(1, "米饭", 1.5m);
+                    machine.SetTicketHead("第一食堂");
+                }
+                LogManager.InfoFormat("{0} 收集完成:{1} 收到{2}条, 设备上余{3}条, 商品:{4}, 小票抬头:{5}", name, machine.IsComplete, machine.Details.Count, terminal.RecordCount,
+                    string.Join(",", terminal.Goods.Select(g => g.Key + " " + g.Value.Item1 + " " + g.Value.Item2)), terminal.TicketHead);
+            }
         }
 
         /// <summary>

@@ -51,15 +51,6 @@ namespace Tests
 
     public class LogTests
     {
-        private class ListLoger : ILoger
-        {
-            public List<string> Lines = new List<string>();
-            public void CreateDefaultConfiguration(string loggerName = null) { }
-            public void DebugFormat(string format, params object[] log) => Lines.Add(string.Format(format, log));
-            public void ErrorFormat(string format, params object[] log) => Lines.Add(string.Format(format, log));
-            public void InfoFormat(string format, params object[] log) => Lines.Add(string.Format(format, log));
-        }
-
         [Fact]
         public void DefaultLogerWritesConsoleAndLog4netFile()
         {

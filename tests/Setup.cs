@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using FENLAVIA.Hardware.SDK.Core;
 using FENLAVIA.Hardware.SDK.Core.Extension;
 using FENLAVIA.Hardware.SDK.Core.Models;
 using Stubs;
@@ -47,5 +48,17 @@ namespace Tests
         }
 
         public List<byte> MessageData { get; }
+    }
+
+    /// <summary>
+    /// 记下每一行日志的日志记录器
+    /// </summary>
+    internal class ListLoger : ILoger
+    {
+        public readonly List<string> Lines = new List<string>();
+        public void CreateDefaultConfiguration(string loggerName = null) { }
+        public void DebugFormat(string format, params object[] log) => Lines.Add(string.Format(format, log));
+        public void ErrorFormat(string format, params object[] log) => Lines.Add(string.Format(format, log));
+        public void InfoFormat(string format, params object[] log) => Lines.Add(string.Format(format, log));
     }
 }

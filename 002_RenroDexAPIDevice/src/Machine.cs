@@ -1,3 +1,4 @@
+using FENLAVIA.Hardware.SDK.Core;
 using RenroDex.API.Command;
 using System;
 using System.Collections.Generic;
@@ -30,7 +31,7 @@ namespace RenroDex.API.Device
             }
             catch(Exception ex)
             {
-                Log.Error(ex);
+                LogManager.ErrorFormat("{0}", ex);
             }
            
         }
@@ -61,7 +62,7 @@ namespace RenroDex.API.Device
             }
             catch (Exception ex)
             {
-                Log.Error(ex);
+                LogManager.ErrorFormat("{0}", ex);
             }
         }
 

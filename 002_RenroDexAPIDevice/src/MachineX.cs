@@ -1,3 +1,4 @@
+using FENLAVIA.Hardware.SDK.Core.Extension;
 using RenroDex.API.Command;
 using System;
 using System.Collections.Generic;
@@ -170,6 +171,8 @@ namespace RenroDex.API.Device
                             if (DetailsCount == 0)
                             {
                                 _response.Clear();
+                                IsComplete = true;
+                                Monitor.Exit(_response);
                                 continue;
                             }
                         }

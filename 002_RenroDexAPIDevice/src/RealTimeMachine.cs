@@ -1,3 +1,4 @@
+using FENLAVIA.Hardware.SDK.Core.Extension;
 using RenroDex.API.Command;
 using System;
 using System.Collections.Generic;
@@ -232,7 +233,7 @@ namespace RenroDex.API.Device
         {
             var oBytes = new List<byte> { 0x01 };
             var nameBytes = Encoding.Default.GetBytes(name).PadRight(16);
-            if (nameBytes.Count>16)
+            if (nameBytes.Count()>16)
             {
                 throw new ArgumentOutOfRangeException("name");
             }
@@ -248,7 +249,7 @@ namespace RenroDex.API.Device
         {
             var oBytes = new List<byte> { 0x02 };
             var passwordBytes = Encoding.Default.GetBytes(password).PadRight(16);
-            if (passwordBytes.Count > 16)
+            if (passwordBytes.Count() > 16)
             {
                 throw new ArgumentOutOfRangeException("password");
             }
@@ -337,6 +338,8 @@ namespace RenroDex.API.Device
                             if (DetailsCount==0)
                             {
                                 _response.Clear();
+                                IsComplete = true;
+                                Monitor.Exit(_response);
                                 continue;
                             }
                         }

@@ -1,3 +1,4 @@
+using FENLAVIA.Hardware.SDK.Core.Extension;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,7 +43,7 @@ namespace RenroDex.API.Device
             }
 
             Exist = true;
-            SerialNo = HexConverter.BytesToHex(serialNo.Item2);
+            SerialNo = serialNo.Item2.ToHexString();
 
             _reader.Load(_sector[0], _customPassword);
             var blockAddr = _sector[0] * 4;
@@ -86,7 +87,7 @@ namespace RenroDex.API.Device
         public bool Initialize(int[] sectors)
         {
             var pwdBytes = new List<byte>();
-            pwdBytes.AddRange(HexConverter.HexToBytes(_customPassword)); //自定义密码
+            pwdBytes.AddRange(_customPassword.HexToBytes()); //自定义密码
             pwdBytes.AddRange(new byte[] { 0xFF, 0x07, 0x80, 0x69, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });//控制位/出厂密码
             var failCount = 0;
             foreach (var sector in sectors)
@@ -117,7 +118,7 @@ namespace RenroDex.API.Device
         {
             //合成需要写入密码扇区的16字节数组
             var pwdBytes = new List<byte>();
-            pwdBytes.AddRange(HexConverter.HexToBytes(_customPassword)); //自定义密码
+            pwdBytes.AddRange(_customPassword.HexToBytes()); //自定义密码
             pwdBytes.AddRange(new byte[] { 0xFF, 0x07, 0x80, 0x69, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });//控制位/出厂密码
 
             return _sector.All(i => Initialize(i, pwdBytes));
@@ -170,7 +171,7 @@ namespace RenroDex.API.Device
             var result = _reader.Read(blockAddr);
             if (result.Item1)
             {
-                return HexConverter.ToInt32(result.Item2.GetRange(0, 3));
+                return result.Item2.GetRange(0, 3).ToInt32();
             }
             return 0;
         }
@@ -207,8 +208,8 @@ namespace RenroDex.API.Device
                 if (result.Item1)
                 {
                     var bytes = result.Item2;
-                    cashBalance = HexConverter.ToDecimal(bytes.GetRange(0, 3), 2);
-                    subsidyBalance = HexConverter.ToDecimal(bytes.GetRange(4, 3), 2);
+                    cashBalance = bytes.GetRange(0, 3).ToDecimal(2);
+                    subsidyBalance = bytes.GetRange(4, 3).ToDecimal(2);
                 }
             }
             return Tuple.Create(cashBalance, subsidyBalance);
@@ -233,7 +234,7 @@ namespace RenroDex.API.Device
             if (result.Item1)
             {
                 var bytes = result.Item2;
-                amount = HexConverter.ToDecimal(bytes.GetRange(0, 3), 2);
+                amount = bytes.GetRange(0, 3).ToDecimal(2);
             }
             return amount;
         }
