@@ -25,6 +25,50 @@ namespace Example
             LogManager.CreateDefaultConfiguration("Example");
             CardReaderDemo();
             TerminalDemo();
+            CustomerCardDemo();
+        }
+
+        /// <summary>
+        /// 客户卡：就绪、初始化、登记、充值、补贴、读取、累计消费与清除
+        /// </summary>
+        private static void CustomerCardDemo()
+        {
+            var reader = new StandInCardReader();
+            var blankCard = new StandInCard(0x0C0FFEE0);
+            reader.PutCard(blankCard);
+            var sender = new StandInReaderSender(reader);
+            sender.Connect();
+            var card = new RenroDexCard(new CardReaderBussiness(sender, CardPasswordType.TypeA, "FFFFFFFFFFFF"), new CardContract("A1B2C3D4E5F6", new[] { 3, 4 }));
+            Action<string> show = step =>
+            {
+                var customer = card.GetCustomerInfo(out var calibrationError);
+                LogManager.InfoFormat("客户卡 {0}: 编号:{1} 现金:{2} 补贴:{3} 信用额:{4} 补贴日期:{5:yyyy-MM} 校验:{6}", step, customer.Id, customer.CashBalance, customer.SubsidyBalance, customer.Quota, customer.LastSubsidyDate, calibrationError);
+            };
+
+            card.Select();
+            LogManager.InfoFormat("客户卡 新卡: 在读卡器上:{0} 序列号:{1} 已初始化:{2}", card.Exist, card.SerialNo, card.Initialized);
+            card.Initialize();
+            card.Select();
+            LogManager.InfoFormat("客户卡 初始化后: 已初始化:{0} 空白:{1}", card.Initialized, card.Blank);
+            card.Register(new CustomerInfo { Id = 201812, CashBalance = 100m, Quota = 50m });
+            show("登记");
+            card.Deposit(20.5m);
+            show("充值20.5");
+            card.Deposit(30m, false);
+            show("补贴30");
+            card.Recharge(88m);
+            show("余额设为88");
+
+            // 消费终端写在累计消费扇区第2块的累计消费金额 66.60
+            new byte[] { 0x00, 0x1A, 0x04 }.CopyTo(blankCard.Blocks[4 * 4 + 2], 0);
+            LogManager.InfoFormat("客户卡 累计消费:{0}", card.GetTotalPayAmount());
+            card.ClearTotalPayAmount();
+            LogManager.InfoFormat("客户卡 清零后累计消费:{0}", card.GetTotalPayAmount());
+            card.Clear();
+            card.Select();
+            show("清除");
+            LogManager.InfoFormat("客户卡 清除后: 空白:{0}", card.Blank);
+            sender.Disconnect();
         }
 
         /// <summary>

@@ -220,8 +220,9 @@ namespace RenroDex.API.Device
         /// </summary>
         public CustomerInfo GetCustomerInfo(out string calibrationError)
         {
+            var customerInfo = GetCustomerInfo();
             calibrationError = CardContract.CalibrationError;
-            return GetCustomerInfo();
+            return customerInfo;
         }
 
         public decimal GetTotalPayAmount()
@@ -242,7 +243,7 @@ namespace RenroDex.API.Device
         public bool ClearTotalPayAmount()
         {
             _reader.Load(_sector[1], _customPassword);
-            const int j = 3;
+            const int j = 2;
             var blockAddr = _sector[1] * 4 + j;
             return _reader.Write(blockAddr, new List<byte> { 0x00 });
         }

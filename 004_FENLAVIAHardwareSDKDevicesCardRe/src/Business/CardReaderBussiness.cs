@@ -6,10 +6,11 @@ using FENLAVIA.Hardware.SDK.Core.DataInteraction;
 using FENLAVIA.Hardware.SDK.Core.Extension;
 using FENLAVIA.Hardware.SDK.Devices.CardReader.Models;
 using FENLAVIA.Hardware.SDK.Devices.CardReader.Contract;
+using RenroDex.API;
 
 namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 {
-    public class CardReaderBussiness:ICardReaderBussiness
+    public class CardReaderBussiness:ICardReaderBussiness, ICardReader
     {
         #region [  Fiedls ]
 
@@ -306,6 +307,32 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
         {
             IEnumerable<byte> blockData = new List<byte>();
             return _cardReaderContract.Read(_type, (byte)(4 * sector + 3), out blockData);
+        }
+        #endregion
+
+        #region  [ ICardReader ]
+        Tuple<bool, List<byte>> ICardReader.GetSerialNumber()
+        {
+            IEnumerable<byte> serialNo;
+            var result = _cardReaderContract.ReadSerialNo(out serialNo);
+            return Tuple.Create(result, serialNo?.ToList());
+        }
+
+        void ICardReader.Load(int sector, string password)
+        {
+            ReLoad(password, (byte)sector);
+        }
+
+        Tuple<bool, List<byte>> ICardReader.Read(int block)
+        {
+            IEnumerable<byte> blockData;
+            var result = _cardReaderContract.Read(_type, (byte)block, out blockData);
+            return Tuple.Create(result, blockData?.ToList());
+        }
+
+        bool ICardReader.Write(int block, List<byte> data)
+        {
+            return _cardReaderContract.Write(_type, (byte)block, data);
         }
         #endregion
 
