@@ -83,12 +83,12 @@ namespace RenroDex.API.Device
 
                 var head = TakeReport();
                 var returnParameters = head.Skip(12).Take(head[11]).ToList();
-                var records = head.Skip(5).Take(2).ToInt32();
-                while (returnParameters.Count < head[11] + records * 16)
+                var length = head[11] + head.Skip(5).Take(2).ToInt32() * 16;
+                while (returnParameters.Count < length)
                 {
                     returnParameters.AddRange(TakeReport());
                 }
-                return new CommandResult(head[4] == 0, returnParameters.GetRange(0, head[11] + records * 16));
+                return new CommandResult(head[4] == 0, returnParameters.GetRange(0, length));
             }
         }
 
