@@ -144,7 +144,11 @@ namespace Stubs
                     switch (p[0])
                     {
                         case 0x01:
-                            for (var i = 0; i + 17 <= p.Count; i += 18)
+                            if (p.Count % 18 != 0)
+                            {
+                                return false; // 每条商品18字节
+                            }
+                            for (var i = 0; i < p.Count; i += 18)
                             {
                                 SetGoods(p.GetRange(i + 1, 16));
                             }
@@ -169,7 +173,13 @@ namespace Stubs
         {
             switch (command)
             {
-                case 0x01: SetGoods(p.GetRange(0, 16)); return true;
+                case 0x01:
+                    if (p.Count != 18)
+                    {
+                        return false; // 商品18字节
+                    }
+                    SetGoods(p.GetRange(0, 16));
+                    return true;
                 case 0x02: return SetGoodsRange(p);
                 case 0x04: TicketHead = Text(p.GetRange(0, 18)); return true;
                 default: return false;

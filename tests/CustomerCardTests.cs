@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using FENLAVIA.Hardware.SDK.Core.Extension;
 using FENLAVIA.Hardware.SDK.Devices.CardReader.Business;
@@ -32,6 +33,28 @@ namespace Tests
             card.Initialize();
             Assert.True(card.Register(new CustomerInfo { Id = 4242, CashBalance = 100m, SubsidyBalance = 10m, Quota = 30m, LastSubsidyDate = new DateTime(2026, 11, 1) }));
             return card;
+        }
+
+        /// <summary>
+        /// 写某一块时失败一次的读写器
+        /// </summary>
+        private class FailingBlock : ICardReader
+        {
+            private readonly ICardReader _reader;
+            public int Block = -1;
+            public FailingBlock(ICardReader reader) => _reader = reader;
+            public Tuple<bool, List<byte>> GetSerialNumber() => _reader.GetSerialNumber();
+            public void Load(int sector, string password) => _reader.Load(sector, password);
+            public Tuple<bool, List<byte>> Read(int block) => _reader.Read(block);
+            public bool Write(int block, List<byte> data)
+            {
+                if (block != Block)
+                {
+                    return _reader.Write(block, data);
+                }
+                Block = -1;
+                return false;
+            }
         }
 
         [Fact]
@@ -81,6 +104,39 @@ namespace Tests
             Assert.True(card.Recharge(160000m));
             customer = Card(new StandInReaderSender(reader)).GetCustomerInfo(out var calibrationError);
             Assert.Equal((160000m, 8m, ""), (customer.CashBalance, customer.SubsidyBalance, calibrationError));
+
+            // 换上另一位客户的卡
+            var other = Setup.Connect(0x0BADCAFE);
+            Card(other).Initialize();
+            Assert.True(Card(other).Register(new CustomerInfo { Id = 7, CashBalance = 5m, Quota = 1m }));
+            reader.PutCard(other.Reader.Card);
+            card.Select();
+            Assert.True(card.Deposit(-1m));
+            customer = card.GetCustomerInfo();
+            Assert.Equal((7, 4m), (customer.Id, customer.CashBalance));
+        }
+
+        [Fact]
+        public void AFailedWriteKeepsTheBalances()
+        {
+            var sender = Setup.Connect(0x00C0FFEE);
+            var reader = new FailingBlock(new CardReaderBussiness(sender, CardPasswordType.TypeA, "FFFFFFFFFFFF"));
+            var card = new RenroDexCard(reader, new CardContract(Password, new[] { 2, 5 }));
+            card.Initialize();
+            Assert.True(card.Register(new CustomerInfo { Id = 4242, CashBalance = 100m, SubsidyBalance = 10m, Quota = 30m }));
+
+            // 钱包块写不进去
+            reader.Block = 2 * 4 + 1;
+            Assert.False(card.Deposit(-40m));
+            reader.Block = 2 * 4 + 1;
+            Assert.False(card.Deposit(5m, false));
+            reader.Block = 2 * 4 + 1;
+            Assert.False(card.Recharge(88m));
+            Assert.True(card.Deposit(1m));
+            Assert.True(card.Deposit(1m, false));
+
+            var customer = card.GetCustomerInfo();
+            Assert.Equal((4242, 101m, 11m, 30m), (customer.Id, customer.CashBalance, customer.SubsidyBalance, customer.Quota));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using FENLAVIA.Hardware.SDK.Core;
 using RenroDex.API;
 using RenroDex.API.Command;
@@ -38,13 +39,19 @@ namespace Tests
         }
 
         /// <summary>
-        /// 报有1条记录、取记录时却回复20字节的通讯
+        /// 按命令码回复的通讯，记下收到的命令码
         /// </summary>
-        private class ShortReply : ICommunication
+        private class Scripted : ICommunication
         {
+            private readonly Func<byte, CommandResult> _reply;
+            public readonly List<byte> Commands = new List<byte>();
+            public Scripted(Func<byte, CommandResult> reply) => _reply = reply;
             public event EventHandler<DataEventArgs> DataReceived { add { } remove { } }
-            public CommandResult Execute(IMessage command) =>
-                new CommandResult(true, command.MessageCharArray[5] == 0x03 ? new List<byte> { 0, 1 } : Enumerable.Repeat((byte)1, 20).ToList());
+            public CommandResult Execute(IMessage command)
+            {
+                Commands.Add(command.MessageCharArray[5]);
+                return _reply(command.MessageCharArray[5]);
+            }
         }
 
         private static List<string> CatchErrors(Action action)
@@ -107,12 +114,42 @@ namespace Tests
         [Fact]
         public void MachineLogsAReplyThatIsNotWholeRecordsAndStops()
         {
-            var machine = new Machine(3, new ShortReply(), new MachineContract());
+            // 报有1条记录、取记录时却回复20字节
+            var machine = new Machine(3, new Scripted(c => new CommandResult(true, c == 0x03 ? new List<byte> { 0, 1 } : Enumerable.Repeat((byte)1, 20).ToList())), new MachineContract());
 
             var errors = CatchErrors(machine.Collect);
 
             Assert.False(machine.IsComplete);
             Assert.Contains(errors, e => e.Contains("字节长度非16倍数"));
+        }
+
+        [Fact]
+        public async Task AFailedFetchIsNeitherDeletedNorAwaited()
+        {
+            var communication = new Scripted(c => new CommandResult(c == 0x03, new List<byte> { 0, 20 }));
+            foreach (var machine in new MachineBase[] { new Machine(3, communication, new MachineContract()), new MachineX(3, communication, new MachineContract()), new RealTimeMachine(3, communication, new MachineContract()) })
+            {
+                var collect = Task.Run(machine.Collect);
+                Assert.Same(collect, await Task.WhenAny(collect, Task.Delay(2000)));
+                Assert.False(machine.IsComplete);
+            }
+            // 语音关、记录条数、取记录、语音开; 两台流式设备各取一次记录
+            Assert.Equal(new byte[] { 0x07, 0x03, 0x04, 0x07, 0x04, 0x04 }, communication.Commands);
+        }
+
+        [Fact]
+        public void AThrowingHandlerLeavesTheReceivingFree()
+        {
+            foreach (var create in new Func<ICommunication, MachineBase>[] { c => new MachineX(3, c, new MachineContract()), c => new RealTimeMachine(3, c, new MachineContract()) })
+            {
+                var terminal = Terminal(2);
+                var machine = Connect(terminal, create);
+                machine.TradeDetailsReceived += (address, pattern, details) => throw new InvalidOperationException();
+
+                Assert.Throws<InvalidOperationException>(() => machine.Collect());
+                Assert.True(machine.Delete(2));
+                Assert.Equal(0, terminal.RecordCount);
+            }
         }
 
         [Fact]
@@ -210,6 +247,7 @@ namespace Tests
             Assert.Equal(("1234", "5678", 15), (terminal.MenuPassword, terminal.OnlinePassword, terminal.Sector));
 
             Assert.Throws<ArgumentOutOfRangeException>(() => machine.SetGoodsInfo(Enumerable.Range(1, 51).Select(i => Tuple.Create(i, "a", 1m)).ToList()));
+            Assert.Throws<ArgumentOutOfRangeException>(() => machine.SetGoodsInfo(new List<Tuple<int, string, decimal>> { Tuple.Create(1, "一二三四五", 1m) }));
             Assert.Throws<ArgumentOutOfRangeException>(() => machine.DeleteGoodsInfo(Enumerable.Range(1, 51).ToList()));
             Assert.Throws<ArgumentOutOfRangeException>(() => machine.SetGoodsInfo(65001, "a", 1));
             Assert.Throws<ArgumentOutOfRangeException>(() => machine.SetGoodsInfo(1, "a", 651));

@@ -31,5 +31,13 @@ namespace RenroDex.API
         /// 上一次补贴的发放日期
         /// </summary>
         public DateTime LastSubsidyDate { get; set; }
+
+        /// <summary>
+        /// 复制一份客户信息
+        /// </summary>
+        public CustomerInfo Clone()
+        {
+            return (CustomerInfo)MemberwiseClone();
+        }
     }
 }

@@ -18,7 +18,7 @@ namespace RenroDex.API.Device
         }
 
         #region 交易数据收集
-        private void TryGetRecord(out List<byte> list)
+        private bool TryGetRecord(out List<byte> list)
         {
             list = new List<byte>();
             try
@@ -28,12 +28,13 @@ namespace RenroDex.API.Device
                 {
                     list = result.ReturnParameters;
                 }
+                return result.IsSuccess;
             }
             catch(Exception ex)
             {
                 LogManager.ErrorFormat("{0}", ex);
             }
-           
+            return false;
         }
 
         public override void Collect()
@@ -52,7 +53,12 @@ namespace RenroDex.API.Device
                     for (int i = 0; i < cnt; i++)
                     {
                         List<byte> oBytes;
-                        TryGetRecord(out oBytes);
+                        if (!TryGetRecord(out oBytes))
+                        {
+                            //未取到的记录不删除
+                            SpeechSwitch(true);
+                            return;
+                        }
                         DetailsReceived(oBytes);
                         Delete();
                     }

@@ -44,20 +44,28 @@ namespace RenroDex.API.Device
         #region 交易数据收集
         public override void Collect()
         {
+            Monitor.Enter(_response);
             _response.Clear();
+            Monitor.Exit(_response);
             base.Details.Clear();
             base.IsComplete = false;
-            GetRecord();
-            DetailsReceived();
+            if (GetRecord())
+            {
+                DetailsReceived();
+            }
         }
 
         public override void AsynCollect()
         {
+            Monitor.Enter(_response);
             _response.Clear();
+            Monitor.Exit(_response);
             base.Details.Clear();
             base.IsComplete = false;
-            GetRecord();
-            Task.Factory.StartNew(DetailsReceived);
+            if (GetRecord())
+            {
+                Task.Factory.StartNew(DetailsReceived);
+            }
         }
 
         #endregion
@@ -125,7 +133,7 @@ namespace RenroDex.API.Device
             }
 
             oBytes.AddRange(goodsId.ToBytes(2));
-            oBytes.AddRange(new byte[] { 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255 });
+            oBytes.AddRange(new byte[] { 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255 });
             var result = Execute(new GoodsMachineContract(), 0x01, oBytes);
             return result.IsSuccess;
         }
@@ -159,57 +167,62 @@ namespace RenroDex.API.Device
             while (!IsComplete)
             {
                 Monitor.Enter(_response);
-                if (_response.Count >= 16)
+                try
                 {
-                    var headBytes = _response.GetRange(0, 3);
-                    if (headBytes.SequenceEqual(Contract.ResponseTerminatorSymbol))
+                    if (_response.Count >= 16)
                     {
-                        //对获取记录的回复
-                        if (_response[3] == 0x04)
+                        var headBytes = _response.GetRange(0, 3);
+                        if (headBytes.SequenceEqual(Contract.ResponseTerminatorSymbol))
                         {
-                            DetailsCount = _response.GetRange(5, 2).ToInt32();
-                            if (DetailsCount == 0)
+                            //对获取记录的回复
+                            if (_response[3] == 0x04)
                             {
-                                _response.Clear();
-                                IsComplete = true;
-                                Monitor.Exit(_response);
-                                continue;
+                                DetailsCount = _response.GetRange(5, 2).ToInt32();
+                                if (DetailsCount == 0)
+                                {
+                                    _response.Clear();
+                                    IsComplete = true;
+                                    continue;
+                                }
+                            }
+
+                            if (base.Communication is UsbHidCommunication)
+                            {
+                                _response.RemoveRange(0, 64);
+                            }
+                            else
+                            {
+                                _response.RemoveRange(0, 8);
                             }
                         }
-
-                        if (base.Communication is UsbHidCommunication)
-                        {
-                            _response.RemoveRange(0, 64);
-                        }
                         else
                         {
-                            _response.RemoveRange(0, 8);
+                            ITradeDetails details;
+                            if (headBytes.All(t => t == 0) || headBytes.All(t => t == 255))
+                            {
+                                details = new TradeDetails();
+                            }
+                            else
+                            {
+                                var q = _response.GetRange(0, 16);
+                                details = RenroDex.API.Command.Transformation.Parse(q);
+                            }
+                            Details.Add(details);
+                            OnTradeDetailsReceived(Address, details.Pattern, details);
+                            _response.RemoveRange(0,16);
                         }
-                    }
-                    else
-                    {
-                        ITradeDetails details;
-                        if (headBytes.All(t => t == 0) || headBytes.All(t => t == 255))
-                        {
-                            details = new TradeDetails();
-                        }
-                        else
-                        {
-                            var q = _response.GetRange(0, 16);
-                            details = RenroDex.API.Command.Transformation.Parse(q);
-                        }
-                        Details.Add(details);
-                        OnTradeDetailsReceived(Address, details.Pattern, details);
-                        _response.RemoveRange(0,16);
-                    }
 
-                    if (Details.Count >= DetailsCount)
-                    {
-                        IsComplete = true;
-                        _response.Clear();
+                        if (Details.Count >= DetailsCount)
+                        {
+                            IsComplete = true;
+                            _response.Clear();
+                        }
                     }
                 }
-                Monitor.Exit(_response);
+                finally
+                {
+                    Monitor.Exit(_response);
+                }
                 spinWait.SpinOnce();
             }
         }

@@ -52,20 +52,28 @@ namespace RenroDex.API.Device
         #region 交易数据收集
         public override void Collect()
         {
+            Monitor.Enter(_response);
             _response.Clear();
+            Monitor.Exit(_response);
             base.Details.Clear();
             base.IsComplete = false;
-            GetRecord();
-            DetailsReceived();
+            if (GetRecord())
+            {
+                DetailsReceived();
+            }
         }
 
         public override void AsynCollect()
         {
+            Monitor.Enter(_response);
             _response.Clear();
+            Monitor.Exit(_response);
             base.Details.Clear();
             base.IsComplete = false;
-            GetRecord();
-            Task.Factory.StartNew(DetailsReceived);
+            if (GetRecord())
+            {
+                Task.Factory.StartNew(DetailsReceived);
+            }
         }
         #endregion
 
@@ -103,6 +111,10 @@ namespace RenroDex.API.Device
             var list = new List<byte> { 0x01 };
             list.AddRange(good.Item1.ToBytes(2));
             var goodsName = Encoding.Default.GetBytes(good.Item2);
+            if (goodsName.Length > 12)
+            {
+                throw new ArgumentOutOfRangeException("goods");
+            }
             if (goodsName.Length < 12)
             {
                 goodsName = goodsName.PadRight(12).ToArray();
@@ -150,6 +162,7 @@ namespace RenroDex.API.Device
             oBytes.AddRange(goodsId.ToBytes(2));
             oBytes.AddRange(goodNameBytes);
             oBytes.AddRange(price.ToBytes(2,2));
+            oBytes.Add(0);
 
             var result = Execute(0x0E, oBytes);
             return result.IsSuccess;
@@ -326,58 +339,63 @@ namespace RenroDex.API.Device
             while (!IsComplete)
             {
                 Monitor.Enter(_response);
-                if (_response.Count>= 16)
+                try
                 {
-                    var headBytes = _response.GetRange(0,3);
-                    if (headBytes.SequenceEqual(Contract.ResponseTerminatorSymbol))
+                    if (_response.Count>= 16)
                     {
-                        //对获取记录的回复
-                        if (_response[3] == 0x04)
+                        var headBytes = _response.GetRange(0,3);
+                        if (headBytes.SequenceEqual(Contract.ResponseTerminatorSymbol))
                         {
-                            DetailsCount = _response.GetRange(9, 2).ToInt32();
-                            if (DetailsCount==0)
+                            //对获取记录的回复
+                            if (_response[3] == 0x04)
                             {
-                                _response.Clear();
-                                IsComplete = true;
-                                Monitor.Exit(_response);
-                                continue;
+                                DetailsCount = _response.GetRange(9, 2).ToInt32();
+                                if (DetailsCount==0)
+                                {
+                                    _response.Clear();
+                                    IsComplete = true;
+                                    continue;
+                                }
                             }
-                        }
 
-                        if (base.Communication is UsbHidCommunication)
-                        {
-                            _response.RemoveRange(0, 64);
-                        }
-                        else
-                        {   
-                            _response.RemoveRange(0, 8);
-                        }
+                            if (base.Communication is UsbHidCommunication)
+                            {
+                                _response.RemoveRange(0, 64);
+                            }
+                            else
+                            {   
+                                _response.RemoveRange(0, 8);
+                            }
                         
-                    }
-                    else
-                    {
-                        ITradeDetails details;
-                        if (headBytes.All(t => t == 0) || headBytes.All(t => t == 255))
-                        {
-                            details = new TradeDetails();
                         }
                         else
                         {
-                            var q = _response.GetRange(0, 16);
-                            details = RenroDex.API.Command.Transformation.Parse(q);
+                            ITradeDetails details;
+                            if (headBytes.All(t => t == 0) || headBytes.All(t => t == 255))
+                            {
+                                details = new TradeDetails();
+                            }
+                            else
+                            {
+                                var q = _response.GetRange(0, 16);
+                                details = RenroDex.API.Command.Transformation.Parse(q);
+                            }
+                            Details.Add(details);
+                            OnTradeDetailsReceived(Address, details.Pattern, details);
+                            _response.RemoveRange(0,16);
                         }
-                        Details.Add(details);
-                        OnTradeDetailsReceived(Address, details.Pattern, details);
-                        _response.RemoveRange(0,16);
-                    }
 
-                    if (Details.Count >= DetailsCount)
-                    {
-                        IsComplete = true;
-                        _response.Clear();
+                        if (Details.Count >= DetailsCount)
+                        {
+                            IsComplete = true;
+                            _response.Clear();
+                        }
                     }
                 }
-                Monitor.Exit(_response);
+                finally
+                {
+                    Monitor.Exit(_response);
+                }
                 spinWait.SpinOnce();
             }
         }

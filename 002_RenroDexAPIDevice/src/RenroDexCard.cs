@@ -35,6 +35,7 @@ namespace RenroDex.API.Device
         /// </summary>
         public void Select()
         {
+            _customerInfo = null;
             var serialNo = _reader.GetSerialNumber();
             if (!serialNo.Item1)
             {
@@ -101,7 +102,10 @@ namespace RenroDex.API.Device
                 {
                     //初始化某一扇区
                     blockAddr = sector * 4 + 3;
-                    _reader.Write(blockAddr, pwdBytes);
+                    if (!_reader.Write(blockAddr, pwdBytes))
+                    {
+                        failCount++;
+                    }
                 }
                 else
                 {
@@ -136,14 +140,15 @@ namespace RenroDex.API.Device
         {
             //执行清理
             _reader.Load(sector, _customPassword);
+            var result = true;
             //保留用户密码
             for (var j = 0; j < 3; j++)
             {
                 var blockAddr = sector * 4 + j;
                 //清理内容
-                _reader.Write(blockAddr, new List<byte> { 0x00 });
+                result = _reader.Write(blockAddr, new List<byte> { 0x00 }) && result;
             }
-            return true;
+            return result;
         }
 
         /// <summary>
@@ -296,7 +301,7 @@ namespace RenroDex.API.Device
             {
                 throw new ArgumentOutOfRangeException("账户范围[0-160000]");
             }
-            var tempCustomerInfo = _customerInfo;
+            var tempCustomerInfo = _customerInfo.Clone();
             tempCustomerInfo.CashBalance = balance;
             var contents = CardContract.Parse(tempCustomerInfo);
             //写入
@@ -320,6 +325,7 @@ namespace RenroDex.API.Device
                 }
                 return false;
             }
+            _customerInfo = tempCustomerInfo;
             return true;
         }
 
@@ -344,7 +350,7 @@ namespace RenroDex.API.Device
             {
                 throw new ArgumentOutOfRangeException("账户范围[0-160000]");
             }
-            var tempCustomerInfo = _customerInfo;
+            var tempCustomerInfo = _customerInfo.Clone();
             tempCustomerInfo.SubsidyBalance = balance;
             tempCustomerInfo.LastSubsidyDate = DateTime.Now;
             var contents = CardContract.Parse(tempCustomerInfo);
@@ -375,6 +381,7 @@ namespace RenroDex.API.Device
                 }
                 return false;
             }
+            _customerInfo = tempCustomerInfo;
             return true;
         }
 
@@ -388,7 +395,7 @@ namespace RenroDex.API.Device
             {
                 throw new ArgumentOutOfRangeException("账户范围[0-160000]");
             }
-            var tempCustomerInfo = _customerInfo;
+            var tempCustomerInfo = _customerInfo.Clone();
             tempCustomerInfo.CashBalance = balance;
             var contents = CardContract.Parse(tempCustomerInfo);
             //写入
@@ -412,6 +419,7 @@ namespace RenroDex.API.Device
                 }
                 return false;
             }
+            _customerInfo = tempCustomerInfo;
             return true;
         }
         public void Rollback()
