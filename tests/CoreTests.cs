@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FENLAVIA.Hardware.SDK.Core;
 using FENLAVIA.Hardware.SDK.Core.DataInteraction;
 using FENLAVIA.Hardware.SDK.Core.Extension;
+using FENLAVIA.Hardware.SDK.Core.Models;
 using FENLAVIA.Hardware.SDK.Devices.CardReader.Models;
 using Xunit;
 
@@ -12,6 +14,23 @@ namespace Tests
 {
     public class LinkTests
     {
+        /// <summary>
+        /// 按指定长度取出的回复
+        /// </summary>
+        private class Chunks : IResponseMessage
+        {
+            public List<byte> Body;
+            public void BuildRespone(IEnumerable<byte> responeBody) => Body = responeBody.ToList();
+            public void BuildRespone(IEnumerable<byte> responeBody, int bodylength) => Body = responeBody.Take(bodylength).ToList();
+        }
+
+        private class ChunkListener : Listener<Chunks>
+        {
+            public ChunkListener() : base(200) { }
+            public override void CreateListener() { }
+            public override void DisposeListener() { }
+        }
+
         [Fact]
         public void SendsRequestAndReceivesReplyThroughHooks()
         {
@@ -35,6 +54,41 @@ namespace Tests
             Assert.True(sender.ResetReceiveQueue());
             Assert.True(sender.Disconnect());
             Assert.False(sender.Connected);
+        }
+
+        [Fact]
+        public void RepliesKeepTheirOrderThroughASlowHook()
+        {
+            var sender = Setup.Connect(timeOut: 2000);
+            var beeped = new ManualResetEventSlim();
+            // 先到的回复处理得慢：等后到的处理完，最多半秒
+            ((Listener<CardReaderResponseMessage>)sender.Listener).AfterReceiveDataEvent += data =>
+            {
+                if (data.ElementAt(2) == 0x06)
+                {
+                    beeped.Wait(500);
+                }
+                beeped.Set();
+                return true;
+            };
+
+            sender.SendWithoutReceive(new Frame(0x06));
+            sender.SendWithoutReceive(new Frame(0x02));
+
+            Assert.Equal(CardReaderMessage.Command.ReadSerialNo, ((CardReaderResponseMessage)sender.Listener.Receive()).CommandCode);
+            Assert.Equal(CardReaderMessage.Command.Beep, ((CardReaderResponseMessage)sender.Listener.Receive()).CommandCode);
+        }
+
+        [Fact]
+        public void AReceiveThatTimedOutTakesNoLaterData()
+        {
+            var listener = new ChunkListener();
+            listener.EnqueueData(new byte[] { 1, 2 });
+            Assert.Contains("响应超时", Assert.Throws<AggregateException>(() => listener.Receive(4)).Message);
+
+            listener.EnqueueData(new byte[] { 5, 6, 7, 8 });
+            Thread.Sleep(20);
+            Assert.Equal(new byte[] { 5, 6, 7, 8 }, ((Chunks)listener.Receive(4)).Body);
         }
 
         [Fact]

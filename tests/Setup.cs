@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading;
 using FENLAVIA.Hardware.SDK.Core;
 using FENLAVIA.Hardware.SDK.Core.Extension;
 using FENLAVIA.Hardware.SDK.Core.Models;
@@ -18,6 +19,8 @@ namespace Tests
         internal static void RegisterCodePages()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            // 线程池一开始只有与核数相同的线程；接收的任务、超时的计时器和接收事件的处理各要一个
+            ThreadPool.SetMinThreads(8, 8);
         }
 
         /// <summary>

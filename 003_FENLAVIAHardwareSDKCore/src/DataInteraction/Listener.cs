@@ -18,6 +18,11 @@ namespace FENLAVIA.Hardware.SDK.Core.DataInteraction
         private ConcurrentQueue<byte[]> receiveQueue = new ConcurrentQueue<byte[]>();
 
         /// <summary>
+        /// 最近一次接收事件的处理，后到的数据排在它之后
+        /// </summary>
+        private Task receiveDataTask = Task.FromResult(true);
+
+        /// <summary>
         /// 在接收到数据以后的处理事件,如果为空，则默认处理
         /// </summary>
         private Func<IEnumerable<byte>, bool> receiveDataHandle;
@@ -47,7 +52,7 @@ namespace FENLAVIA.Hardware.SDK.Core.DataInteraction
             }
             else
             {
-                Task.Factory.StartNew(() =>
+                receiveDataTask = receiveDataTask.ContinueWith(_ =>
                 {
                     return receiveDataHandle(receiveData);
                 }).ContinueWith(t =>
@@ -127,16 +132,29 @@ namespace FENLAVIA.Hardware.SDK.Core.DataInteraction
                 T response = default(T);
                 while (true)
                 {
-                    if (receiveQueue.Count > 0)
+                    if (cancelTokenSource.IsCancellationRequested)
+                    {
+                        break;
+                    }
+                    else if (receiveQueue.Count > 0)
                     {
                         List<byte> buffer = new List<byte>();
                         while (buffer.Count < length)
                         {
+                            //超时后不再取走后来的数据
+                            if (cancelTokenSource.IsCancellationRequested)
+                            {
+                                return response;
+                            }
                             if (receiveQueue.Count > 0)
                             {
                                 byte[] tmpBuff;
                                 receiveQueue.TryDequeue(out tmpBuff);
                                 buffer.AddRange(tmpBuff);
+                            }
+                            else
+                            {
+                                Thread.Sleep(1);
                             }
                         }
                         response = Activator.CreateInstance<T>();

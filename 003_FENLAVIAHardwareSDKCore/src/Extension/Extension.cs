@@ -182,6 +182,7 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
                         timer.Stop();
                         timer.Dispose();
                         tcs.TrySetCanceled();
+                        return;
                     }
                 }
 
@@ -190,7 +191,7 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
                     timer.Stop();
                     timer.Dispose();
 
-                    tcs.SetResult(null);
+                    tcs.TrySetResult(null);
                 }
             };
             // The timer starts before the Stopwatch, so a tick that arrives first reads zero
