@@ -233,7 +233,7 @@ namespace Tests
         public void ParameterCardKeepsItsLevelDetails()
         {
             var type = WaterControlCard.WaterControlCardType.参数设置卡;
-            var water = Connect(out _);
+            var water = Connect(out var reader);
             var parameter = Fill(new WaterControlParameterCard(), type);
             parameter.DeviceConpanyCode = 0x0102;
             parameter.UseConpanyCode = true;
@@ -245,6 +245,7 @@ namespace Tests
             parameter.LevelDetails = new List<WaterControlParameterCard.LevelDetail>
             {
                 new WaterControlParameterCard.LevelDetail { Level = 1, DayAmountLimit = 20, MonthlyAmountLimit = 300, TimingAmount = 0.5m, TimingCycle = 60, TrafficAmount = 3.2m, TrafficCycle = 1.5m, MinimumAmount = 0.1m, Pattern = 1, FreeTime = 30, FreeTraffic = 2m },
+                new WaterControlParameterCard.LevelDetail { Level = 7, TimingAmount = 0.3m, Pattern = 1 },
                 new WaterControlParameterCard.LevelDetail { Level = 13, TimingAmount = 0.8m, TimingCycle = 30, Pattern = 2, FreeTime = 10 },
             };
 
@@ -256,12 +257,20 @@ namespace Tests
             Assert.Equal("112233445566", card.PasswordTypeA);
             Assert.Equal(4, card.DelayDeduction);
             Assert.Equal(new DateTime(2026, 12, 18, 8, 9, 10), card.CurrentTime);
-            Assert.Equal(2, card.LevelDetails.Count);
+            Assert.Equal(new byte[] { 1, 7, 13 }, card.LevelDetails.Select(l => l.Level));
             var first = card.LevelDetails[0];
             Assert.Equal((1, 20m, 300m, 0.5m, (ushort)60), (first.Level, first.DayAmountLimit, first.MonthlyAmountLimit, first.TimingAmount, first.TimingCycle));
             Assert.Equal((3.2m, 1.5m, 0.1m, 1, 30u, 2m), (first.TrafficAmount, first.TrafficCycle, first.MinimumAmount, first.Pattern, first.FreeTime, first.FreeTraffic));
-            Assert.Equal((13, 0.8m, (ushort)30, 2, 10u), (card.LevelDetails[1].Level, card.LevelDetails[1].TimingAmount, card.LevelDetails[1].TimingCycle, card.LevelDetails[1].Pattern, card.LevelDetails[1].FreeTime));
+            Assert.Equal((13, 0.8m, (ushort)30, 2, 10u), (card.LevelDetails[2].Level, card.LevelDetails[2].TimingAmount, card.LevelDetails[2].TimingCycle, card.LevelDetails[2].Pattern, card.LevelDetails[2].FreeTime));
+            Assert.Equal((0.3m, 0u, 0m), (card.LevelDetails[1].TimingAmount, card.LevelDetails[1].FreeTime, card.LevelDetails[1].FreeTraffic));
 
+            // 第3扇区换了密码：检查与清除都不算成功
+            var key = reader.Card.Blocks[3 * 4 + 3].Take(6).ToArray();
+            "0A0B0C0D0E0F".HexToBytes().ToArray().CopyTo(reader.Card.Blocks[3 * 4 + 3], 0);
+            Assert.False(water.CheckWaterControlCardPassword(type));
+            Assert.False(water.ClearWaterControlCard(type));
+            key.CopyTo(reader.Card.Blocks[3 * 4 + 3], 0);
+            Assert.True(water.CheckWaterControlCardPassword(type));
             Assert.True(water.ClearWaterControlCard(type));
             Assert.Null(water.GetWaterControlCard());
         }

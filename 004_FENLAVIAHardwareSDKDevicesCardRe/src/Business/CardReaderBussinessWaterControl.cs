@@ -20,6 +20,9 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
         public virtual Boolean Register ( WaterControlCard waterControlCard ) {
             IEnumerable<Byte> serialNo;
             var isOk = _cardReaderContract.ReadSerialNo ( out serialNo );
+            if ( ! isOk ) {
+                return false;
+            }
 
             Dictionary<Byte, List<Byte>> dic = new Dictionary<byte ,List<byte>> ( );
 
@@ -182,6 +185,9 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
             IEnumerable<Byte> outbuff = new List<Byte> ( );
             var isok = _cardReaderContract.Read( _type , ( byte ) ( 4*_sector+1 ) , out outbuff );
+            if ( ! isok ) {
+                return null;
+            }
 
             var cardType = ( WaterControlCard.WaterControlCardType ) outbuff .ToList ( ) [ 0 ];
 
@@ -213,6 +219,9 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                 } else {
                     IEnumerable<Byte> outbuffi = new List<Byte> ( );
                     isok = _cardReaderContract .Read ( _type , i , out outbuffi );
+                    if ( ! isok ) {
+                        return null;
+                    }
                     dic .Add ( i , outbuffi as List<Byte> );
                 }
             }
@@ -339,9 +348,9 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                         if ( blockList .Any ( t => t != 0 ) ) {
                             detail . FreeTime = ( UInt32 ) blockList . GetRange ( 0 , 4 ) .ToUInt32 ( ); //4个字节,免费时长
                             detail . FreeTraffic = blockList . GetRange ( 4 , 4 ) .ToDecimal ( d: 2 );  //4个字节,免费水量
-
-                            parameterCard . LevelDetails . Add ( detail );
                         }
+
+                        parameterCard . LevelDetails . Add ( detail );
                     }
                 }
             }
@@ -412,7 +421,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
         public virtual Boolean ClearWaterControlCard ( WaterControlCard.WaterControlCardType waterControlCardType ) {
 
-            Boolean isok = false;
+            Boolean isok = true;
 
             if ( waterControlCardType == WaterControlCard.WaterControlCardType.用户卡 ) {
                 ReLoad ( _password , _sector );
@@ -420,7 +429,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             } else {
                 for ( Byte i = ( Byte ) ( 15 ) ; i >= _sector ; i-- ) {
                     ReLoad ( _password , i );
-                    isok = Clear ( i );
+                    isok = Clear ( i ) && isok;
                 }
             }
             return isok;
@@ -428,7 +437,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
         public virtual Boolean CheckWaterControlCardPassword( WaterControlCard.WaterControlCardType waterControlCardType) {
 
-            Boolean isok = false;
+            Boolean isok = true;
 
 
             if ( waterControlCardType == WaterControlCard.WaterControlCardType.用户卡 ) {
@@ -437,7 +446,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             } else {
                 for ( Byte i = ( Byte ) ( 15 ) ; i >= _sector ; i-- ) {
                     ReLoad ( _password , i );
-                    isok = CheckCardPassword ( i );
+                    isok = CheckCardPassword ( i ) && isok;
                 }
             }
 
