@@ -163,8 +163,8 @@ namespace Tests
         [Fact]
         public void ConvertsTheCardFieldsBothWays()
         {
-            Assert.Equal("0012D687", 12345.67m.ToBytes(d: 2, len: 4).ToHexString());
-            Assert.Equal(123.45m, 123.45m.ToBytes(2, 3).ToDecimal(d: 2));
+            Assert.Equal("0012D687", 12345.67m.ToBytes(decimalPlaces: 2, totalWidth: 4).ToHexString());
+            Assert.Equal(123.45m, 123.45m.ToBytes(2, 3).ToDecimal(decimalPlaces: 2));
             Assert.Equal("D370", ((ushort)0xD370).ToBytes(2).ToHexString());
             Assert.Equal("001A", ((ushort)26).ToBytes(2).ToHexString());
             Assert.Equal("261218", new DateTime(2026, 12, 18).ToDateByte().ToHexString());

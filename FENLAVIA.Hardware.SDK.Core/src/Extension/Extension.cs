@@ -375,15 +375,15 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
         /// 指定Decimal型值轉換到Byte型陣列，固定長度
         /// </summary>
         /// <param name="value">Decimal型值</param>
-        /// <param name="d">小數位數</param>
-        /// <param name="len">需求寬度</param>
+        /// <param name="decimalPlaces">小數位數</param>
+        /// <param name="totalWidth">需求寬度</param>
         /// <returns>Decimal型值轉換到Byte型陣列的結果</returns>
-        public static IEnumerable<byte> ToBytes(this decimal value, int d, int len) {
+        public static IEnumerable<byte> ToBytes(this decimal value, int decimalPlaces, int totalWidth) {
             // The value is scaled to a whole count of its smallest unit and any remaining fraction
             // is cut off. For example, 12.345 with 2 places becomes 1234 (0x4D2), which with width
             // 4 gives 00 00 04 D2. The cast to uint throws OverflowException when the scaled value
             // is negative or above UInt32.MaxValue.
-            return ((uint)(value * (decimal)Math.Pow(10, d))).ToBytes(len);
+            return ((uint)(value * (decimal)Math.Pow(10, decimalPlaces))).ToBytes(totalWidth);
         }
 
         /// <summary>
@@ -633,14 +633,14 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
         /// 位元組陣列轉換到Decimal型值
         /// </summary>
         /// <param name="bytes">需要轉換的位元組陣列值</param>
-        /// <param name="d">小數位數</param>
+        /// <param name="decimalPlaces">小數位數</param>
         /// <returns>位元組陣列到Decimal型值的結果</returns>
-        public static decimal ToDecimal(this IEnumerable<byte> bytes, int d) {
+        public static decimal ToDecimal(this IEnumerable<byte> bytes, int decimalPlaces) {
             // The bytes are read as an unsigned count of the smallest unit and divided by ten to
             // the power decimalPlaces, reversing the decimal ToBytes. For example, 00 00 04 D2
             // with 2 places gives 12.34. The division runs in double before the result is
             // converted to decimal.
-            return Convert.ToDecimal(Convert.ToDouble(bytes.ToUInt32()) / Math.Pow(10, d));
+            return Convert.ToDecimal(Convert.ToDouble(bytes.ToUInt32()) / Math.Pow(10, decimalPlaces));
         }
 
         /// <summary>

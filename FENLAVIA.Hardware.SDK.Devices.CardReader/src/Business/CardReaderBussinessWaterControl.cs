@@ -48,8 +48,8 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             blockList.Add ( new Byte [ ] { ( Byte ) waterControlCard.CardType } .CheckSum ( ) ); //1个字节，验证上一字节
             blockList.AddRange ( waterControlCard.FreeTimeSum . ToBytes ( 4 ) );  //4个字节,免费时长
             blockList.Add ( waterControlCard.FreeTimeSum . ToBytes ( 4 ) .CheckSum( ) ); //1个字节，验证上一字节
-            blockList.AddRange ( waterControlCard.FreeTrafficSum . ToBytes ( d: 2, len:4 ) );//4个字节,免费水量
-            blockList.Add ( waterControlCard.FreeTrafficSum. ToBytes ( d: 2, len: 4 ) .CheckSum()  ); //1个字节，验证上一字节
+            blockList.AddRange ( waterControlCard.FreeTrafficSum . ToBytes ( decimalPlaces: 2, totalWidth: 4 ) );//4个字节,免费水量
+            blockList.Add ( waterControlCard.FreeTrafficSum. ToBytes ( decimalPlaces: 2, totalWidth: 4 ) .CheckSum()  ); //1个字节，验证上一字节
             dic.Add ( ( Byte ) 5, blockList.PadRight ( 16 ) .ToList() );
 
             #endregion
@@ -57,12 +57,12 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             #region 第三块控制卡特征信息
 
             blockList = new List<Byte> ( );
-            blockList.AddRange ( waterControlCard.Balance . ToBytes ( d: 2, len: 3 ) );  //3个字节,用户余额
-            blockList.Add ( waterControlCard.Balance . ToBytes ( d: 2, len: 3 ) .CheckSum() ); //1个字节，验证上一字节
-            blockList.AddRange ( waterControlCard.DayAmountSum . ToBytes ( d: 2, len: 3 ) );  //3个字节,日累计水量金额
-            blockList.Add ( waterControlCard.DayAmountSum . ToBytes ( d: 2, len: 3 ) .CheckSum() ); //1个字节，验证上一字节
-            blockList.AddRange ( waterControlCard.MonthAmountSum . ToBytes ( d: 2, len: 3 ) );  //3个字节,月累计水量金额
-            blockList.Add ( waterControlCard.MonthAmountSum . ToBytes ( d: 2, len: 3 ) .CheckSum() ); //1个字节，验证上一字节
+            blockList.AddRange ( waterControlCard.Balance . ToBytes ( decimalPlaces: 2, totalWidth: 3 ) );  //3个字节,用户余额
+            blockList.Add ( waterControlCard.Balance . ToBytes ( decimalPlaces: 2, totalWidth: 3 ) .CheckSum() ); //1个字节，验证上一字节
+            blockList.AddRange ( waterControlCard.DayAmountSum . ToBytes ( decimalPlaces: 2, totalWidth: 3 ) );  //3个字节,日累计水量金额
+            blockList.Add ( waterControlCard.DayAmountSum . ToBytes ( decimalPlaces: 2, totalWidth: 3 ) .CheckSum() ); //1个字节，验证上一字节
+            blockList.AddRange ( waterControlCard.MonthAmountSum . ToBytes ( decimalPlaces: 2, totalWidth: 3 ) );  //3个字节,月累计水量金额
+            blockList.Add ( waterControlCard.MonthAmountSum . ToBytes ( decimalPlaces: 2, totalWidth: 3 ) .CheckSum() ); //1个字节，验证上一字节
             blockList.AddRange ( waterControlCard.LastPayDateTime . ToDateByte ( ) );  //3个字节,上次购水日期
             blockList.Add ( waterControlCard.LastPayDateTime . ToDateByte ( ) .CheckSum() ); //1个字节，验证上一字节
             dic.Add ( ( Byte ) 6, blockList.PadRight ( 16 ) .ToList ( ) );
@@ -102,19 +102,19 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
                 parameterCard . LevelDetails. ForEach ( l => {
                     blockList = new List<Byte> ( );
-                    blockList.AddRange ( l . DayAmountLimit . ToBytes ( d: 2 , len: 2 ) );  //2个字节,当金额总量大于等于此值时，需要支付全部机械表全部水量
-                    blockList.AddRange ( l . MonthlyAmountLimit . ToBytes ( d: 2 , len: 2 ) );  //2个字节,当金额总量大于等于此值时，需要支付全部机械表全部水量
-                    blockList.AddRange ( l . TimingAmount . ToBytes ( d: 2 , len: 2 ) );  //2个字节,计时扣水水费单价
+                    blockList.AddRange ( l . DayAmountLimit . ToBytes ( decimalPlaces: 2 , totalWidth: 2 ) );  //2个字节,当金额总量大于等于此值时，需要支付全部机械表全部水量
+                    blockList.AddRange ( l . MonthlyAmountLimit . ToBytes ( decimalPlaces: 2 , totalWidth: 2 ) );  //2个字节,当金额总量大于等于此值时，需要支付全部机械表全部水量
+                    blockList.AddRange ( l . TimingAmount . ToBytes ( decimalPlaces: 2 , totalWidth: 2 ) );  //2个字节,计时扣水水费单价
                     blockList.AddRange ( l . TimingCycle . ToBytes ( 2 ) );  //2个字节,计时扣水水费计时时间
-                    blockList.AddRange ( l . TrafficAmount . ToBytes ( d: 2 , len: 2 ) );  //2个字节,计量扣水水费单价
-                    blockList.AddRange ( l . TrafficCycle . ToBytes ( d: 2 , len: 2 ) );  //2个字节,计量扣水水量
-                    blockList.AddRange ( l . MinimumAmount . ToBytes ( d: 2 , len: 2 ) );  //2个字节,最低扣费金额
+                    blockList.AddRange ( l . TrafficAmount . ToBytes ( decimalPlaces: 2 , totalWidth: 2 ) );  //2个字节,计量扣水水费单价
+                    blockList.AddRange ( l . TrafficCycle . ToBytes ( decimalPlaces: 2 , totalWidth: 2 ) );  //2个字节,计量扣水水量
+                    blockList.AddRange ( l . MinimumAmount . ToBytes ( decimalPlaces: 2 , totalWidth: 2 ) );  //2个字节,最低扣费金额
                     blockList.Add ( l . Pattern ); //1个字节，模式
                     dic.Add ( ( Byte ) ( 4 * ( 2+l . Level ) ) , blockList.PadRight ( 16 ) .ToList ( ) );
 
                     blockList = new List<Byte> ( );
                     blockList.AddRange ( ( ( Int32 ) l . FreeTime ) . ToBytes ( 4 ) );  //4个字节,免费时长
-                    blockList.AddRange ( l . FreeTraffic . ToBytes ( d: 2 , len: 4 ) );  //4个字节,免费水量
+                    blockList.AddRange ( l . FreeTraffic . ToBytes ( decimalPlaces: 2 , totalWidth: 4 ) );  //4个字节,免费水量
                     dic.Add ( ( Byte ) ( 4 * ( 2+l . Level )+1 ) , blockList.PadRight ( 16 ) .ToList ( ) );
                 } );
                 #endregion
@@ -282,7 +282,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             if ( blockList .GetRange ( 7 , 4 ).CheckSum ( ) != blockList [ 11 ] ) {
                 throw new Exception ( "FreeTrafficSum CheckSum Error" );
             }
-            card .FreeTrafficSum = ( Decimal ) blockList .GetRange ( 7 , 4 ).ToDecimal ( d:2 );  //4个字节,免费水量
+            card .FreeTrafficSum = ( Decimal ) blockList .GetRange ( 7 , 4 ).ToDecimal ( decimalPlaces: 2 );  //4个字节,免费水量
 
             #endregion
 
@@ -291,17 +291,17 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             blockList = dic [ ( Byte ) ( 6 ) ]; //16个字节正好
             if ( blockList .GetRange ( 0 , 3 ).CheckSum ( ) != blockList [ 3 ] )
                 throw new Exception ( "Balance CheckSum Error" );
-            card . Balance = ( Decimal ) blockList . GetRange ( 0 , 3 ) . ToDecimal ( d : 2 ); //       3个字节,用户余额
+            card . Balance = ( Decimal ) blockList . GetRange ( 0 , 3 ) . ToDecimal ( decimalPlaces: 2 ); //       3个字节,用户余额
 
 
             if ( blockList .GetRange ( 4 , 3 ).CheckSum ( ) != blockList [ 7 ] )
                 throw new Exception ( "DayAmountSum CheckSum Error" );
-            card . DayAmountSum = ( Decimal ) blockList . GetRange ( 4 , 3 ) . ToDecimal ( d :2); //     3个字节,日累计水费
+            card . DayAmountSum = ( Decimal ) blockList . GetRange ( 4 , 3 ) . ToDecimal ( decimalPlaces: 2); //     3个字节,日累计水费
 
 
             if ( blockList . GetRange ( 8 , 3 ) .CheckSum ( ) != blockList [ 11 ] )
                 throw new Exception ( "MonthAmountSum CheckSum Error" );
-            card . MonthAmountSum = ( Decimal ) blockList . GetRange ( 8 , 3 ) . ToDecimal ( d:2); //   3个字节,月累计水费
+            card . MonthAmountSum = ( Decimal ) blockList . GetRange ( 8 , 3 ) . ToDecimal ( decimalPlaces: 2); //   3个字节,月累计水费
 
 
             if ( blockList . GetRange ( 12 , 3 ) .CheckSum ( ) != blockList [ 15 ] )
@@ -334,20 +334,20 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
                     blockList = dic [ ( Byte ) ( 4 * ( i ) ) ]; //16个字节正好
                     if ( blockList .Any ( t => t != 0 ) ) {
-                        detail . DayAmountLimit = blockList . GetRange ( 0 , 2 ) .ToDecimal ( d: 2 );  //2个字节,当金额总量大于等于此值时，需要支付全部机械表全部水量
-                        detail . MonthlyAmountLimit = blockList . GetRange ( 2 , 2 ) .ToDecimal ( d: 2 );  //2个字节,当金额总量大于等于此值时，需要支付全部机械表全部水量
-                        detail . TimingAmount = blockList . GetRange ( 4 , 2 ) .ToDecimal ( d: 2 ); //2个字节,计时扣水水费单价
+                        detail . DayAmountLimit = blockList . GetRange ( 0 , 2 ) .ToDecimal ( decimalPlaces: 2 );  //2个字节,当金额总量大于等于此值时，需要支付全部机械表全部水量
+                        detail . MonthlyAmountLimit = blockList . GetRange ( 2 , 2 ) .ToDecimal ( decimalPlaces: 2 );  //2个字节,当金额总量大于等于此值时，需要支付全部机械表全部水量
+                        detail . TimingAmount = blockList . GetRange ( 4 , 2 ) .ToDecimal ( decimalPlaces: 2 ); //2个字节,计时扣水水费单价
                         detail . TimingCycle = ( UInt16 ) blockList . GetRange ( 6 , 2 ) .ToInt32 ( ); //2个字节,计时扣水水费计时时间
-                        detail . TrafficAmount = blockList . GetRange ( 8 , 2 ) .ToDecimal ( d: 2 ); //2个字节,计量扣水水费单价
-                        detail . TrafficCycle = blockList . GetRange ( 10 , 2 ) .ToDecimal ( d: 2 ); //2个字节,计量扣水水量
-                        detail . MinimumAmount = blockList . GetRange ( 12 , 2 ) .ToDecimal ( d: 2 ); //2个字节,最低扣费金额
+                        detail . TrafficAmount = blockList . GetRange ( 8 , 2 ) .ToDecimal ( decimalPlaces: 2 ); //2个字节,计量扣水水费单价
+                        detail . TrafficCycle = blockList . GetRange ( 10 , 2 ) .ToDecimal ( decimalPlaces: 2 ); //2个字节,计量扣水水量
+                        detail . MinimumAmount = blockList . GetRange ( 12 , 2 ) .ToDecimal ( decimalPlaces: 2 ); //2个字节,最低扣费金额
 
                         detail . Pattern = blockList [ 14 ];//       1个字节，模式       
 
                         blockList = dic [ ( Byte ) ( 4 * ( i ) + 1 ) ]; //16个字节正好
                         if ( blockList .Any ( t => t != 0 ) ) {
                             detail . FreeTime = ( UInt32 ) blockList . GetRange ( 0 , 4 ) .ToUInt32 ( ); //4个字节,免费时长
-                            detail . FreeTraffic = blockList . GetRange ( 4 , 4 ) .ToDecimal ( d: 2 );  //4个字节,免费水量
+                            detail . FreeTraffic = blockList . GetRange ( 4 , 4 ) .ToDecimal ( decimalPlaces: 2 );  //4个字节,免费水量
                         }
 
                         parameterCard . LevelDetails . Add ( detail );
@@ -383,14 +383,14 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
                         WaterControlCollectCard . Detail detailFirst = new WaterControlCollectCard . Detail ( );
                         detailFirst . DeviceID = ( UInt16 ) ( collectCard . StartDeviceID + 2*( 3 * ( i - 2 )+j )-2 ); //设备ID
-                        detailFirst . Amount = blockList. GetRange ( 0 , 4 ) .ToDecimal ( d: 2 );       //4个字节表示水费
-                        detailFirst . Traffic = blockList . GetRange ( 4 , 4 ) .ToDecimal ( d: 2 );     //4个字节表示水量
+                        detailFirst . Amount = blockList. GetRange ( 0 , 4 ) .ToDecimal ( decimalPlaces: 2 );       //4个字节表示水费
+                        detailFirst . Traffic = blockList . GetRange ( 4 , 4 ) .ToDecimal ( decimalPlaces: 2 );     //4个字节表示水量
                         collectCard . Details .Add ( detailFirst ) ;
 
                         WaterControlCollectCard . Detail detailNext = new WaterControlCollectCard . Detail ( );
                         detailNext.DeviceID = ( UInt16 ) (collectCard .StartDeviceID+2*( 3*( i-2 )+j )-2+1); //设备ID
-                        detailNext.Amount = blockList.ToList().GetRange ( 8 , 4 ) .ToDecimal ( d: 2 );     //4个字节表示水费
-                        detailNext.Traffic = blockList.ToList().GetRange ( 12 , 4 ) .ToDecimal ( d: 2 );       //4个字节表示水量
+                        detailNext.Amount = blockList.ToList().GetRange ( 8 , 4 ) .ToDecimal ( decimalPlaces: 2 );     //4个字节表示水费
+                        detailNext.Traffic = blockList.ToList().GetRange ( 12 , 4 ) .ToDecimal ( decimalPlaces: 2 );       //4个字节表示水量
                         collectCard . Details .Add ( detailNext ) ;
                     }
                 }
