@@ -160,9 +160,9 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
         ///     Returns a task which delays by a given number of milliseconds
         /// </summary>
         /// <param name="milliseconds">The number of milliseconds to delay by</param>
-        /// <param name="cancelTokenSource">Allows delay to be terminated prematurely</param>
+        /// <param name="cancellationToken">Allows delay to be terminated prematurely</param>
         /// <returns>Task</returns>
-        public static Task TaskDelay(this int milliseconds, CancellationToken? cancelTokenSource = null) {
+        public static Task TaskDelay(this int milliseconds, CancellationToken? cancellationToken = null) {
             // The returned task is completed from the timer callback, not on the caller's thread.
             var tcs = new TaskCompletionSource<object>();
 
@@ -176,8 +176,8 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
             timer.Elapsed += (sender, e) => {
                 // Cancellation is only noticed on a tick; a null token means the delay can end
                 // only by time.
-                if (cancelTokenSource.HasValue) {
-                    if (cancelTokenSource.Value.IsCancellationRequested) {
+                if (cancellationToken.HasValue) {
+                    if (cancellationToken.Value.IsCancellationRequested) {
                         sw.Stop();
                         timer.Stop();
                         timer.Dispose();
@@ -498,8 +498,7 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
             // character, so "12" gives 31 32. A character whose code exceeds 255 throws
             // OverflowException.
             var data = new List<byte>();
-            string num = decString;
-            foreach (char c in num) {
+            foreach (char c in decString) {
                 data.Add(Convert.ToByte(c));
             }
 
@@ -559,8 +558,7 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
                 sb.AppendFormat("{0:X2}", values[data]);
             }
 
-            var result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         /// <summary>
@@ -581,8 +579,7 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
                 sb.AppendFormat("{0:X2} ", values[data]);
             }
 
-            var result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         /// <summary>
