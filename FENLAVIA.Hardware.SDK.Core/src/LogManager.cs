@@ -94,12 +94,11 @@ namespace FENLAVIA.Hardware.SDK.Core
                         FileInfo fileInfo = new FileInfo(configPath);
                         Assembly assembly = Assembly.Load("log4net");
                         Type configurator = assembly.GetType("log4net.Config.XmlConfigurator");
-                        MethodInfo method = configurator.GetMethod("Configure", new Type[] { typeof(FileInfo) });
-                        method.Invoke(null, new object[] { fileInfo });
-                        Assembly assembly1 = Assembly.Load("log4net");
-                        Type manager = assembly1.GetType("log4net.LogManager");
-                        MethodInfo method1 = manager.GetMethod("GetLogger", new Type[] { typeof(string) });
-                        Logger = method1.Invoke(null, new object[] { _loggerName });
+                        MethodInfo configure = configurator.GetMethod("Configure", new Type[] { typeof(FileInfo) });
+                        configure.Invoke(null, new object[] { fileInfo });
+                        Type manager = assembly.GetType("log4net.LogManager");
+                        MethodInfo getLogger = manager.GetMethod("GetLogger", new Type[] { typeof(string) });
+                        Logger = getLogger.Invoke(null, new object[] { _loggerName });
                     }
                     catch (Exception)
                     {
