@@ -96,7 +96,7 @@ namespace FENLAVIA.Hardware.SDK.Core.DataInteraction
                 //获取线程返回值，如果超时，抛出异常
                 Task timeOutTask = ListenerTimeOut.TaskDelay(cancelTokenSource.Token);
 
-                T result = Task.Factory.ContinueWhenAny(new[] { waitTask, timeOutTask }, (t) =>
+                return Task.Factory.ContinueWhenAny(new[] { waitTask, timeOutTask }, (t) =>
                             {
                                 cancelTokenSource.Cancel();
 
@@ -111,8 +111,6 @@ namespace FENLAVIA.Hardware.SDK.Core.DataInteraction
 
 
                             }).Result;
-
-                return result;
             }
             catch (Exception e)
             {
@@ -169,7 +167,7 @@ namespace FENLAVIA.Hardware.SDK.Core.DataInteraction
             //获取线程返回值，如果超时，抛出异常
             Task timeOutTask = ListenerTimeOut.TaskDelay(cancelTokenSource.Token);
 
-            T response1 = Task.Factory.ContinueWhenAny(new[] { waitTask, timeOutTask }, (t) =>
+            return Task.Factory.ContinueWhenAny(new[] { waitTask, timeOutTask }, (t) =>
             {
                 cancelTokenSource.Cancel();
                 if (t == timeOutTask)
@@ -181,8 +179,6 @@ namespace FENLAVIA.Hardware.SDK.Core.DataInteraction
                     return (t as Task<T>).Result;
                 }
             }).Result;
-
-            return response1;
         }
         /// <summary>
         /// 清理队列中遗留的数据
