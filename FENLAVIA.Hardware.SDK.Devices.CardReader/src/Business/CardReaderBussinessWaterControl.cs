@@ -36,7 +36,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             blockList.AddRange ( waterControlCard.CompanyCode. ToBytes ( 2 ) ); //2个字节，功能控制代码，0xxx(d370)
             blockList.Add ( waterControlCard.Level ); //1个字节，用水价格本
 
-            dic.Add ( ( Byte ) 4 , blockList.PadRight ( 16 ) .ToList() ); //16个字节正好
+            dic.Add ( 4 , blockList.PadRight ( 16 ) .ToList() ); //16个字节正好
 
 
             #endregion
@@ -50,7 +50,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             blockList.Add ( waterControlCard.FreeTimeSum . ToBytes ( 4 ) .CheckSum( ) ); //1个字节，验证上一字节
             blockList.AddRange ( waterControlCard.FreeTrafficSum . ToBytes ( decimalPlaces: 2, totalWidth: 4 ) );//4个字节,免费水量
             blockList.Add ( waterControlCard.FreeTrafficSum. ToBytes ( decimalPlaces: 2, totalWidth: 4 ) .CheckSum()  ); //1个字节，验证上一字节
-            dic.Add ( ( Byte ) 5, blockList.PadRight ( 16 ) .ToList() );
+            dic.Add ( 5 , blockList.PadRight ( 16 ) .ToList() );
 
             #endregion
 
@@ -65,7 +65,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             blockList.Add ( waterControlCard.MonthAmountSum . ToBytes ( decimalPlaces: 2, totalWidth: 3 ) .CheckSum() ); //1个字节，验证上一字节
             blockList.AddRange ( waterControlCard.LastPayDateTime . ToDateByte ( ) );  //3个字节,上次购水日期
             blockList.Add ( waterControlCard.LastPayDateTime . ToDateByte ( ) .CheckSum() ); //1个字节，验证上一字节
-            dic.Add ( ( Byte ) 6, blockList.PadRight ( 16 ) .ToList ( ) );
+            dic.Add ( 6 , blockList.PadRight ( 16 ) .ToList ( ) );
             #endregion
 
             if ( waterControlCard is WaterControlParameterCard ) {
@@ -83,7 +83,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                 blockList.Add ( 0x01 ); //1个字节，设置块（KEY A)
                 blockList.AddRange ( parameterCard.PasswordTypeA .HexToBytes() ); //6个字节，KEY A
                 blockList.Add ( 0x01 ); //1个字节，设置块（KEY B）
-                dic.Add ( ( Byte ) 8 , blockList.PadRight ( 16 ) .ToList ( ) );
+                dic.Add ( 8 , blockList.PadRight ( 16 ) .ToList ( ) );
 
                 #endregion
 
@@ -94,7 +94,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                 blockList.Add ( 0x01 ); //1个字节，设置块
                 blockList.AddRange ( parameterCard.CurrentTime. ToDateTimeByte () ); //6个字节，设置参数卡时间
                 blockList.Add ( 0x01 ); //1个字节，设置块
-                dic.Add ( ( Byte ) 9 , blockList.PadRight ( 16 ) .ToList ( ) );
+                dic.Add ( 9 , blockList.PadRight ( 16 ) .ToList ( ) );
 
                 #endregion
 
@@ -113,7 +113,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                     dic.Add ( ( Byte ) ( 4 * ( 2+l . Level ) ) , blockList.PadRight ( 16 ) .ToList ( ) );
 
                     blockList = new List<Byte> ( );
-                    blockList.AddRange ( ( ( Int32 ) l . FreeTime ) . ToBytes ( 4 ) );  //4个字节,免费时长
+                    blockList.AddRange ( l . FreeTime . ToBytes ( 4 ) );  //4个字节,免费时长
                     blockList.AddRange ( l . FreeTraffic . ToBytes ( decimalPlaces: 2 , totalWidth: 4 ) );  //4个字节,免费水量
                     dic.Add ( ( Byte ) ( 4 * ( 2+l . Level )+1 ) , blockList.PadRight ( 16 ) .ToList ( ) );
                 } );
@@ -133,7 +133,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                 blockList.Add ( collectCard . StartDeviceID . ToBytes ( 2 ) .CheckSum ( ) ); //1个字节，验证上一字节
                 blockList.AddRange ( collectCard . EndDeviceID . ToBytes ( 2 ) ); //2个字节，结束设备ID
                 blockList.Add ( collectCard . EndDeviceID . ToBytes ( 2 ) .CheckSum ( ) ); //1个字节，验证上一字节
-                dic.Add ( ( Byte ) 8 , blockList.PadRight ( 16 ) .ToList ( ) );
+                dic.Add ( 8 , blockList.PadRight ( 16 ) .ToList ( ) );
             }
 
             #region 写卡操作
@@ -149,11 +149,11 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             Byte [ ] keyValue0 = new Byte [ 16 ] ;
             Byte [ ] keyValue1 = new Byte [ 16 ] ;
             Byte [ ] keyValue2 = new Byte [ 16 ] ;
-            dic [ ( Byte ) ( 4 ) ] .CopyTo ( keyValue0 );
-            dic [ ( Byte ) ( 5 ) ] .CopyTo ( keyValue1 );
-            dic [ ( Byte ) ( 6 ) ] .CopyTo ( keyValue2 );
+            dic [ 4 ] .CopyTo ( keyValue0 );
+            dic [ 5 ] .CopyTo ( keyValue1 );
+            dic [ 6 ] .CopyTo ( keyValue2 );
 
-            for ( Byte i = ( Byte ) ( 8 ) ; i < 4*(_sector+1 ) ; i++ ) {
+            for ( Byte i = 8 ; i < 4*(_sector+1 ) ; i++ ) {
                 if ( ( i+1 ) % 4 != 0 )
                     dic [ ( Byte ) ( i-4 ) ] = dic [ i ];
             }
@@ -164,9 +164,9 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
             Enumerable.Range ( 0 , 64 ) .ToList ( ) .ForEach ( s => {
                 if ( dic .Keys .Contains ( (Byte)s ) && ! dic [ ( Byte ) ( s ) ] .IsNullOrNoItems() ) {
-                    Console .WriteLine ( "块{0}将写入数据:{1}" , ( Byte ) ( s ) , dic [ ( Byte ) ( s ) ] .ToHexStringWithSpace() );
+                    Console .WriteLine ( "块{0}将写入数据:{1}" , s , dic [ ( Byte ) ( s ) ] .ToHexStringWithSpace() );
                 } else {
-                    Console .WriteLine ( "块{0}不会写入数据" , ( Byte ) ( s ) );
+                    Console .WriteLine ( "块{0}不会写入数据" , s );
                 }
             } );
 
@@ -236,9 +236,9 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
             Enumerable.Range ( 0 , 64 ) .ToList ( ) .ForEach ( s => {
                 if ( dic .Keys .Contains ( ( Byte ) s ) && ! dic [ ( Byte ) ( s ) ] .IsNullOrNoItems ( ) ) {
-                    Console .WriteLine ( "块{0}读取到数据:{1}" , ( Byte ) ( s ) , dic [ ( Byte ) ( s ) ] .ToHexStringWithSpace ( ) );
+                    Console .WriteLine ( "块{0}读取到数据:{1}" , s , dic [ ( Byte ) ( s ) ] .ToHexStringWithSpace ( ) );
                 } else {
-                    Console .WriteLine ( "块{0}没有访问或读取失败" , ( Byte ) s );
+                    Console .WriteLine ( "块{0}没有访问或读取失败" , s );
                 }
             } );
 
@@ -253,13 +253,13 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                     dic [ ( Byte ) ( i+4 ) ] = dic [ i ];
             }
 
-            dic [ ( Byte ) ( 4 ) ] = keyValue0 .ToList ( ); //还原的值
-            dic [ ( Byte ) ( 5 ) ] = keyValue1 .ToList ( ); //还原的值
-            dic [ ( Byte ) ( 6 ) ] = keyValue2 .ToList ( ); //还原的值
+            dic [ 4 ] = keyValue0 .ToList ( ); //还原的值
+            dic [ 5 ] = keyValue1 .ToList ( ); //还原的值
+            dic [ 6 ] = keyValue2 .ToList ( ); //还原的值
 
             #region 第二块数据，基本资料卡
 
-            var blockList = dic [ ( Byte ) ( 4 ) ]; //16个字节正好
+            var blockList = dic [ 4 ]; //16个字节正好
             card .Number = ( UInt32 ) ( blockList .GetRange ( 4 , 3 ).ToInt32 ( ) );
             card .NickName = Encoding.GetEncoding ( "GB2312" ) .GetString ( blockList .GetRange ( 7 , 6 ) .ToArray ( ) );
             card .CompanyCode = ( UInt16 ) ( blockList .GetRange ( 13 , 2 ).ToInt32 ( ) );
@@ -269,7 +269,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
             #region 第三块控制卡卡特征信息
 
-            blockList = dic [ ( Byte ) ( 5 ) ]; //16个字节正好
+            blockList = dic [ 5 ]; //16个字节正好
             if ( blockList .GetRange ( 0 , 1 ).CheckSum ( ) != blockList [ 1 ] )
                 throw new Exception ( "CardType CheckSum Error" );
             card .CardType = cardType;
@@ -277,31 +277,31 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             if ( blockList .GetRange ( 2 , 4 ).CheckSum ( ) != blockList [ 6 ] ) {
                 throw new Exception ( "FreeTimeSum CheckSum Error" );
             }
-            card .FreeTimeSum = ( UInt32 ) blockList .GetRange ( 2 , 4 ).ToUInt32 ( ); //4个字节,免费时长
+            card .FreeTimeSum = blockList .GetRange ( 2 , 4 ).ToUInt32 ( ); //4个字节,免费时长
 
             if ( blockList .GetRange ( 7 , 4 ).CheckSum ( ) != blockList [ 11 ] ) {
                 throw new Exception ( "FreeTrafficSum CheckSum Error" );
             }
-            card .FreeTrafficSum = ( Decimal ) blockList .GetRange ( 7 , 4 ).ToDecimal ( decimalPlaces: 2 );  //4个字节,免费水量
+            card .FreeTrafficSum = blockList .GetRange ( 7 , 4 ).ToDecimal ( decimalPlaces: 2 );  //4个字节,免费水量
 
             #endregion
 
             #region 第四块控制卡特征信息
 
-            blockList = dic [ ( Byte ) ( 6 ) ]; //16个字节正好
+            blockList = dic [ 6 ]; //16个字节正好
             if ( blockList .GetRange ( 0 , 3 ).CheckSum ( ) != blockList [ 3 ] )
                 throw new Exception ( "Balance CheckSum Error" );
-            card . Balance = ( Decimal ) blockList . GetRange ( 0 , 3 ) . ToDecimal ( decimalPlaces: 2 ); //       3个字节,用户余额
+            card . Balance = blockList . GetRange ( 0 , 3 ) . ToDecimal ( decimalPlaces: 2 ); //       3个字节,用户余额
 
 
             if ( blockList .GetRange ( 4 , 3 ).CheckSum ( ) != blockList [ 7 ] )
                 throw new Exception ( "DayAmountSum CheckSum Error" );
-            card . DayAmountSum = ( Decimal ) blockList . GetRange ( 4 , 3 ) . ToDecimal ( decimalPlaces: 2); //     3个字节,日累计水费
+            card . DayAmountSum = blockList . GetRange ( 4 , 3 ) . ToDecimal ( decimalPlaces: 2); //     3个字节,日累计水费
 
 
             if ( blockList . GetRange ( 8 , 3 ) .CheckSum ( ) != blockList [ 11 ] )
                 throw new Exception ( "MonthAmountSum CheckSum Error" );
-            card . MonthAmountSum = ( Decimal ) blockList . GetRange ( 8 , 3 ) . ToDecimal ( decimalPlaces: 2); //   3个字节,月累计水费
+            card . MonthAmountSum = blockList . GetRange ( 8 , 3 ) . ToDecimal ( decimalPlaces: 2); //   3个字节,月累计水费
 
 
             if ( blockList . GetRange ( 12 , 3 ) .CheckSum ( ) != blockList [ 15 ] )
@@ -315,7 +315,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             if ( card is WaterControlParameterCard ) {
                 WaterControlParameterCard parameterCard = card as WaterControlParameterCard;
 
-                blockList = dic [ ( Byte ) ( 8 ) ]; //16个字节正好
+                blockList = dic [ 8 ]; //16个字节正好
                 parameterCard . DeviceConpanyCode = ( UInt16 ) blockList . GetRange ( 0 , 2 ) .ToInt32 ( ); //2个字节，使用设备厂家代码
                 parameterCard . UseConpanyCode = blockList [ 2 ] .ToBoolean ( ); //1个字节，是否为指定厂家使用
                 parameterCard . DeviceID = ( UInt16 ) blockList . GetRange ( 3 , 2 ) .ToInt32 ( ); //   2个字节，设备ID下限（含）
@@ -323,7 +323,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                 parameterCard . PasswordTypeA = blockList . GetRange ( 8 , 6 ) .ToHexString ( ); //         6个字节，起始密码
 
 
-                blockList = dic [ ( Byte ) ( 9 ) ]; //16个字节正好
+                blockList = dic [ 9 ]; //16个字节正好
                 parameterCard . DelayDeduction = blockList [ 0 ];//                   1个字节，计时扣水时延
                 parameterCard . CurrentTime = blockList . GetRange ( 2 , 6 ) .ToDateTime ();//              6个字节，参数卡时间（以此参数时间为准）
 
@@ -346,7 +346,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
                         blockList = dic [ ( Byte ) ( 4 * ( i ) + 1 ) ]; //16个字节正好
                         if ( blockList .Any ( t => t != 0 ) ) {
-                            detail . FreeTime = ( UInt32 ) blockList . GetRange ( 0 , 4 ) .ToUInt32 ( ); //4个字节,免费时长
+                            detail . FreeTime = blockList . GetRange ( 0 , 4 ) .ToUInt32 ( ); //4个字节,免费时长
                             detail . FreeTraffic = blockList . GetRange ( 4 , 4 ) .ToDecimal ( decimalPlaces: 2 );  //4个字节,免费水量
                         }
 
@@ -362,7 +362,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
                 WaterControlCollectCard collectCard = card as WaterControlCollectCard;
 
-                blockList = dic [ ( Byte ) ( 8 ) ];
+                blockList = dic [ 8 ];
                 if ( !blockList .Any ( t => t != 0 ) )
                     return null;
 
@@ -389,8 +389,8 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 
                         WaterControlCollectCard . Detail detailNext = new WaterControlCollectCard . Detail ( );
                         detailNext.DeviceID = ( UInt16 ) (collectCard .StartDeviceID+2*( 3*( i-2 )+j )-2+1); //设备ID
-                        detailNext.Amount = blockList.ToList().GetRange ( 8 , 4 ) .ToDecimal ( decimalPlaces: 2 );     //4个字节表示水费
-                        detailNext.Traffic = blockList.ToList().GetRange ( 12 , 4 ) .ToDecimal ( decimalPlaces: 2 );       //4个字节表示水量
+                        detailNext.Amount = blockList.GetRange ( 8 , 4 ) .ToDecimal ( decimalPlaces: 2 );     //4个字节表示水费
+                        detailNext.Traffic = blockList.GetRange ( 12 , 4 ) .ToDecimal ( decimalPlaces: 2 );       //4个字节表示水量
                         collectCard . Details .Add ( detailNext ) ;
                     }
                 }
@@ -409,11 +409,11 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                 ReLoad ( _password , _sector );
                 isok = ReSetPassword ( newPassword , _sector ) && isok;
             } else {
-                for ( Byte i = ( Byte ) ( 15 ) ; i >= _sector ; i-- ) {
+                for ( Byte i = 15 ; i >= _sector ; i-- ) {
                     ReLoad  ( _password , i );
-                    var resutl = ReSetPassword ( newPassword , i );
-                    Console .WriteLine ( "{0}@{1}" , i , resutl );
-                    isok &= resutl;
+                    var result = ReSetPassword ( newPassword , i );
+                    Console .WriteLine ( "{0}@{1}" , i , result );
+                    isok &= result;
                 }
             }
             return isok;
@@ -427,7 +427,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                 ReLoad ( _password , _sector );
                 isok = Clear ( _sector );
             } else {
-                for ( Byte i = ( Byte ) ( 15 ) ; i >= _sector ; i-- ) {
+                for ( Byte i = 15 ; i >= _sector ; i-- ) {
                     ReLoad ( _password , i );
                     isok = Clear ( i ) && isok;
                 }
@@ -444,7 +444,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
                 ReLoad ( _password , _sector );
                 isok = CheckCardPassword ( _sector );
             } else {
-                for ( Byte i = ( Byte ) ( 15 ) ; i >= _sector ; i-- ) {
+                for ( Byte i = 15 ; i >= _sector ; i-- ) {
                     ReLoad ( _password , i );
                     isok = CheckCardPassword ( i ) && isok;
                 }
