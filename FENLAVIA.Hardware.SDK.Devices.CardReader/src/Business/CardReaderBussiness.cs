@@ -12,7 +12,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
 {
     public class CardReaderBussiness:ICardReaderBussiness, ICardReader
     {
-        #region [  Fiedls ]
+        #region [  Fields ]
 
         protected ICardReaderContract _cardReaderContract;
         protected byte _sector;
@@ -84,7 +84,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
             List<List<byte>> blockDatas = new List<List<byte>>();
             for (int i = 0; i < 3; i++)
             {
-                IEnumerable<byte> data = new List<byte>(); ;
+                IEnumerable<byte> data = new List<byte>();
                 _cardReaderContract.Read(_type, (byte)(_sector * 4 + i), out  data);
                 blockDatas.Add(data as List<byte>);
             }
@@ -143,7 +143,7 @@ namespace FENLAVIA.Hardware.SDK.Devices.CardReader.Business
         {
             if (standardCard == null)
             {
-                throw new ArgumentNullException("customerDetails");
+                throw new ArgumentNullException("standardCard");
             }
             if (standardCard.CashBalance < 0 || standardCard.CashBalance > 80000
                 || standardCard.SubsidyBalance < 0 || standardCard.SubsidyBalance > 80000)
