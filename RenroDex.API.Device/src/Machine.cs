@@ -122,8 +122,8 @@ namespace RenroDex.API.Device
                 {
                     for (var i = 0; i < response.Count; i += 16)
                     {
-                        var q = response.GetRange(i, 16);
-                        var recordHead = q.GetRange(0, 3);
+                        var record = response.GetRange(i, 16);
+                        var recordHead = record.GetRange(0, 3);
                         ITradeDetails details;
                         if (recordHead.All(t => t == 0) || recordHead.All(t => t == 255))
                         {
@@ -131,7 +131,7 @@ namespace RenroDex.API.Device
                         }
                         else
                         {
-                            details = RenroDex.API.Command.Transformation.Parse(q);
+                            details = RenroDex.API.Command.Transformation.Parse(record);
                         }
                         Details.Add(details);
                         OnTradeDetailsReceived(Address, details.Pattern, details);

@@ -25,9 +25,8 @@ namespace RenroDex.API.Device
 
         private void Communication_DataReceived(object sender, DataEventArgs e)
         {
-            var q = e.Data.Take(e.Length);
             Monitor.Enter(_response);
-            _response.AddRange(q);
+            _response.AddRange(e.Data.Take(e.Length));
             Monitor.Exit(_response);
         }
 
@@ -188,7 +187,7 @@ namespace RenroDex.API.Device
 
                             if (base.Communication is UsbHidCommunication)
                             {
-                                _response.RemoveRange(0, 64);
+                                _response.RemoveRange(0, UsbHidCommunication.ReportLength);
                             }
                             else
                             {
@@ -204,8 +203,7 @@ namespace RenroDex.API.Device
                             }
                             else
                             {
-                                var q = _response.GetRange(0, 16);
-                                details = RenroDex.API.Command.Transformation.Parse(q);
+                                details = RenroDex.API.Command.Transformation.Parse(_response.GetRange(0, 16));
                             }
                             Details.Add(details);
                             OnTradeDetailsReceived(Address, details.Pattern, details);

@@ -32,9 +32,8 @@ namespace RenroDex.API.Device
 
         private void Communication_DataReceived(object sender, DataEventArgs e)
         {
-            var q = e.Data.Take(e.Length);
             Monitor.Enter(_response);
-            _response.AddRange(q);
+            _response.AddRange(e.Data.Take(e.Length));
             Monitor.Exit(_response);
         }
         #endregion
@@ -96,8 +95,7 @@ namespace RenroDex.API.Device
 
             foreach (var item in goods)
             {
-                var array = BuildGoodsArray(item);
-                oBytes.AddRange(array);
+                oBytes.AddRange(BuildGoodsArray(item));
             }
 
             var result = Execute(0x0E, oBytes);
@@ -208,8 +206,7 @@ namespace RenroDex.API.Device
 
             foreach (var item in goodsIdList)
             {
-                var array = BuildGoodsArray(item);
-                oBytes.AddRange(array);
+                oBytes.AddRange(BuildGoodsArray(item));
             }
 
             var result = Execute(0x0E, oBytes);
@@ -304,11 +301,9 @@ namespace RenroDex.API.Device
                 throw new ArgumentOutOfRangeException("password");
             }
             var oBytes = new List<byte>();
-            var menuPwdBytes = menuPwd.ToCharArray();
-            var onlinePwdBytes = onlinePwd.ToCharArray();
             oBytes.Add(0x12);
-            oBytes.AddRange(menuPwdBytes.Select(pwd => Convert.ToByte(pwd.ToString())));
-            oBytes.AddRange(onlinePwdBytes.Select(pwd => Convert.ToByte(pwd.ToString())));
+            oBytes.AddRange(menuPwd.Select(pwd => Convert.ToByte(pwd.ToString())));
+            oBytes.AddRange(onlinePwd.Select(pwd => Convert.ToByte(pwd.ToString())));
 
             var result = Execute(0x07, oBytes);
             return result.IsSuccess;
@@ -360,7 +355,7 @@ namespace RenroDex.API.Device
 
                             if (base.Communication is UsbHidCommunication)
                             {
-                                _response.RemoveRange(0, 64);
+                                _response.RemoveRange(0, UsbHidCommunication.ReportLength);
                             }
                             else
                             {   
@@ -377,8 +372,7 @@ namespace RenroDex.API.Device
                             }
                             else
                             {
-                                var q = _response.GetRange(0, 16);
-                                details = RenroDex.API.Command.Transformation.Parse(q);
+                                details = RenroDex.API.Command.Transformation.Parse(_response.GetRange(0, 16));
                             }
                             Details.Add(details);
                             OnTradeDetailsReceived(Address, details.Pattern, details);

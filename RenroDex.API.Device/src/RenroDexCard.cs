@@ -315,11 +315,11 @@ namespace RenroDex.API.Device
             {
                 return false;
             }
-            var temp = GetWallet();
-            if (balance != temp.Item1)//钱包不相等
+            var wallet = GetWallet();
+            if (balance != wallet.Item1)//钱包不相等
             {
                 //控制文件写入与钱包的一致性
-                if (temp.Item1 != _customerInfo.CashBalance)
+                if (wallet.Item1 != _customerInfo.CashBalance)
                 {
                     Rollback();
                 }
@@ -371,11 +371,11 @@ namespace RenroDex.API.Device
                 }
             }
 
-            var temp = GetWallet();
-            if (balance != temp.Item2)//钱包不相等
+            var wallet = GetWallet();
+            if (balance != wallet.Item2)//钱包不相等
             {
                 //控制文件写入与钱包的一致性
-                if (temp.Item2 != _customerInfo.SubsidyBalance)
+                if (wallet.Item2 != _customerInfo.SubsidyBalance)
                 {
                     Rollback();
                 }
@@ -409,11 +409,11 @@ namespace RenroDex.API.Device
             {
                 return false;
             }
-            var temp = GetWallet();
-            if (balance != temp.Item1)//钱包不相等
+            var wallet = GetWallet();
+            if (balance != wallet.Item1)//钱包不相等
             {
                 //控制文件写入与钱包的一致性
-                if (temp.Item1 != _customerInfo.CashBalance)
+                if (wallet.Item1 != _customerInfo.CashBalance)
                 {
                     Rollback();
                 }

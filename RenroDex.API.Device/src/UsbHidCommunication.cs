@@ -13,7 +13,7 @@ namespace RenroDex.API.Device
     /// </summary>
     public class UsbHidCommunication : ICommunication
     {
-        private const int ReportLength = 64;
+        internal const int ReportLength = 64;
 
         private readonly Stream _stream;
         private readonly int _timeOut;
