@@ -506,7 +506,7 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
         }
 
         /// <summary>
-        /// 文字轉BG碼(GB2312)，並將內容物長度固定指定長度，將長度不足的補足(向左填空白)，而大於的會截掉(向左截短)
+        /// 文字轉GB碼(GB2312)，並將內容物長度固定指定長度，將長度不足的補足(向左填空白)，而大於的會截掉(向左截短)
         /// </summary>
         /// <param name="string">需要轉換的字串</param>
         /// <param name="length">指定長度</param>
@@ -524,7 +524,7 @@ namespace FENLAVIA.Hardware.SDK.Core.Extension {
         }
 
         /// <summary>
-        /// 文字轉BG碼(GB2312)，並將內容物長度固定指定長度，將長度不足的補足(向右填空白)，而大於的會截掉(向右截短)
+        /// 文字轉GB碼(GB2312)，並將內容物長度固定指定長度，將長度不足的補足(向右填空白)，而大於的會截掉(向右截短)
         /// </summary>
         /// <param name="string">需要轉換的字串</param>
         /// <param name="length">指定長度</param>
